@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace Dratafen.Engine;
 
-public readonly record struct Box(double X, double Y, double W, double H) : IEquatable<Box>
+public readonly partial record struct Box(double X, double Y, double W, double H) : IEquatable<Box>
 {
     [JsonPropertyName("x")] public double X { get; init; } = X;
     [JsonPropertyName("y")] public double Y { get; init; } = Y;

@@ -11,6 +11,9 @@ public sealed record CaptionGateTimings
     /// </summary>
     public static readonly CaptionGateTimings Default = new();
 
+    /// <summary>The PS timings, the bands every surface defaults to: the same values as Default.</summary>
+    public static readonly CaptionGateTimings Ps = Default;
+
     /// <summary>
     /// Property initializers run with this constructor, so `new()` yields the same values as
     /// Default.

@@ -138,3 +138,15 @@ public sealed class TranslateResponse
     [JsonIgnore]
     public bool NotText => Outcome == "not_text" || string.IsNullOrEmpty(K) || Ar is null;
 }
+
+/// <summary>A game's subtitle place as the server knows it: a seed for the shape memory.</summary>
+public sealed class GameShape
+{
+    [JsonPropertyName("seed")] public SubtitleShape.Saved? Seed { get; set; }
+}
+
+/// <summary>Body of GET /games/{id}/shape; a game the server knows nothing of has no shape.</summary>
+public sealed class GameShapeResponse
+{
+    [JsonPropertyName("shape")] public GameShape? Shape { get; set; }
+}

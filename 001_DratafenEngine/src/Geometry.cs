@@ -1,19 +1,18 @@
 using System;
 using System.Linq;
+using System.Text.Json.Serialization;
 
 namespace Dratafen.Engine;
 
 /// <summary>Axis-aligned rectangle. Origin top left (same as image coordinates).</summary>
-public record struct Box(double X, double Y, double W, double H)
+public readonly partial record struct Box
 {
-    public double Right => X + W;
-    public double Bottom => Y + H;
-    public double Cx => X + W / 2;
-    public double Cy => Y + H / 2;
+    [JsonIgnore] public double Cx => X + W / 2;
+    [JsonIgnore] public double Cy => Y + H / 2;
     /// <summary>
     /// Negative width or height counts as zero, so the area is never negative.
     /// </summary>
-    public double Area => Math.Max(0, W) * Math.Max(0, H);
+    [JsonIgnore] public double Area => Math.Max(0, W) * Math.Max(0, H);
 
 }
 

@@ -48,8 +48,8 @@ public interface ITranslator
     /// <summary>
     /// The tuple pairs the translation with the timing of the network call that produced it.
     /// </summary>
-    Task<(TranslateResponse, NetTiming)> TranslateRead(
-        string gameId, string text, IReadOnlyList<string> context, string prevK, bool ocrCorrected);
+    Task<(TranslateResponse Answer, NetTiming Timing)> TranslateRead(
+        string gameId, string text, IReadOnlyList<string> context, string? prevK, bool ocrCorrected);
 }
 
 /// The fast translator.

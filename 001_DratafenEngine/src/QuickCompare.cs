@@ -11,7 +11,7 @@ public sealed record QuickLineResult(QuickLineResult.Kind Source, long Ms, strin
     /// DeepseekFailed lines come with a time but never add one to either list; only Apple and
     /// Deepseek times are kept.
     /// </summary>
-    public enum Kind { Apple, Deepseek, Memory, DeepseekFailed }
+    public enum Kind { Apple, Deepseek, Memory, DeepseekFailed, Server }
 }
 
 /// <summary>

@@ -17,7 +17,7 @@ public sealed class SecondBoxLane
     private SecondBoxSettings _settings = new();
     private readonly SecondBoxCaptions _captions = new();
     private SubtitleShape _shape = new();
-    private readonly TranslationLRU _lru = new(max: 64);
+    private readonly TranslationLRU _lru = new(capacity: 64);
     private CancellationTokenSource _cts = new CancellationTokenSource();
     public bool Running { get; private set; }
     public string? ShownArabic { get; private set; }

@@ -323,7 +323,7 @@ public sealed class SpeedLog
                 if (name == "server")
                 {
                     by += $" · server {Pct(rows.Select(e => e.Timing.TranslateMs))} " +
-                          $"(srv {Pct(rows.Select(e => e.Timing.ServerMs ?? -1))})";
+                          $"(srv {Pct(rows.Select(e => e.Timing.ServerMs ?? -1L))})";
                 }
                 by += " · tv " + Pct(rows.Select(e => e.Timing.TvSendMs));
                 lines.Add(by);

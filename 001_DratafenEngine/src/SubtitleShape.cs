@@ -1347,7 +1347,7 @@ public sealed class SubtitleShape
     /// words than a short line has and either a button hint or digits with no lower case
     /// (commands, numbers, codes).
     /// </summary>
-    public static bool CodeText(string s, int words, int maxWords)
+    public static bool CodeText(string s, int words, int maxWords = 3)
     {
         int letters = 0;
         bool digits = false, lower = false;

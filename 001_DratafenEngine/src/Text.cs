@@ -278,7 +278,7 @@ public static class Str
     }
 
     /// <summary>Swift's <c>[Character]</c>: what <c>Array(s)</c> holds, one user-perceived character per element.</summary>
-    public static string[] Chars(string s)
+    public static string[] Chars(this string s)
     {
         if (Simple(s))
         {
@@ -482,7 +482,7 @@ public static class Num
     public static double Rounded(double v) => Math.Round(v, MidpointRounding.AwayFromZero);
 
     /// <summary>Kotlin's sortedList()[size / 2]; an empty list gives null.</summary>
-    public static T? Median<T>(IEnumerable<T> xs) where T : struct, IComparable<T>
+    public static T? Median<T>(this IEnumerable<T> xs) where T : struct, IComparable<T>
     {
         var s = xs.ToList();
         if (s.Count == 0)

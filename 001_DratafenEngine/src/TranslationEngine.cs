@@ -119,6 +119,8 @@ public sealed class TranslationEngine : IDisposable
         _pipeline.Post(() =>
         {
             Server.Warm();                                 // warm the connection before the config's 6 s wait
+            // The play lease, once per session: a 402 or a 409 playing_elsewhere stops the run through the hooks above.
+            _ = Task.Run(async () => { try { await Server.PlayStart(gameId).ConfigureAwait(false); } catch { } });
 
             RemoteConfig config;
             try

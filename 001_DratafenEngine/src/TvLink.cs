@@ -274,7 +274,7 @@ public sealed class TvLink : IDisposable
         Send(TvMessages.Replace(id, text));
     }
 
-    public void Clear(string? id)
+    public void Clear(string? id = null)
     {
         // Clearing another id leaves LineOnTv alone; a null id clears everything and forgets the
         // current line.
