@@ -76,6 +76,32 @@ public sealed class ConsoleDiscovery : IDisposable
         }
     }
 
+    /// <summary>Starts discovery: the core asks <paramref name="targets"/> every
+    /// <paramref name="pingMs"/> ms and reports the host list through <see cref="HostsChanged"/>.</summary>
+    public unsafe ConsoleDiscovery(IReadOnlyList<string> targets, uint pingMs)
+    {
+        RemoteCore.RequireInit();
+        _self = GCHandle.Alloc(this);
+        var bufs = targets.Select(Native.Utf8Z).ToArray();
+        var pins = bufs.Select(b => GCHandle.Alloc(b, GCHandleType.Pinned)).ToArray();
+        try
+        {
+            var addrs = stackalloc byte*[Math.Max(1, bufs.Length)];
+            for (int i = 0; i < pins.Length; i++) addrs[i] = (byte*)pins[i].AddrOfPinnedObject();
+            int err = 0;
+            _handle = Native.p0_discovery_start(addrs, (nuint)bufs.Length, pingMs, &OnHosts, GCHandle.ToIntPtr(_self), &err);
+            if (_handle == IntPtr.Zero)
+            {
+                _self.Free();
+                throw new RemoteError(err != 0 ? err : Native.P0_ERR_INVALID_ARG, "p0_discovery_start");
+            }
+        }
+        finally
+        {
+            foreach (var p in pins) p.Free();
+        }
+    }
+
     /// <summary>Frees the engine handle.</summary>
     public void Dispose()
     {

@@ -43,7 +43,7 @@ public static class ConsoleTargetRule
     /// <summary>
     /// True when a found host id names the saved console.
     /// </summary>
-    public static bool Same(string hostId, string savedId)
+    public static bool Same(string? hostId, string savedId)
     {
         // An empty id never matches, even against an empty saved id.
         return !string.IsNullOrEmpty(hostId)

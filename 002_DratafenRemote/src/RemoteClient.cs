@@ -32,7 +32,7 @@ public enum ConsoleLost { Refused = 0, NotFound = 1 }
 
 public enum HostState { Unknown = 0, Ready = 1, Standby = 2 }
 
-public enum RegistrationOutcome { Success = 0, Failed = 1, Canceled = 2 }
+public enum RegistrationOutcome { Success = 0, Failed = 1, Canceled = 2, ServerError = 3 }
 
 public enum SessionEventType
 {
@@ -50,16 +50,6 @@ public enum PadButtons : uint
     DpadLeft = 16, DpadRight = 32, DpadUp = 64, DpadDown = 128,
     L1 = 256, R1 = 512, L3 = 1024, R3 = 2048,
     Options = 4096, Create = 8192, Touchpad = 16384, PS = 32768,
-}
-
-public enum StreamStateKind
-{
-    /// <summary>
-    /// Only Idle is pinned to 0; the rest follow in declaration order, so reordering changes their
-    /// numeric values.
-    /// </summary>
-    Idle = 0, Connecting, Connected, NeedsLoginPin, CantDisplay, Ended, NotStarted,
-    Reconnecting,
 }
 
 public enum VideoCodec { H264 = 0, H265 = 1 }

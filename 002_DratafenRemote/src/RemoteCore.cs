@@ -36,6 +36,24 @@ public static unsafe class RemoteCore {
         }
     }
 
+    /// <summary>
+    /// Checks that the loaded p0core speaks this binding's API version and struct layouts, then hands
+    /// it the log callback. A second call only replaces the log.
+    /// </summary>
+    public static void Initialize(Action<int, string> log, uint levelMask) {
+        lock (Gate) {
+            _log = log;
+            if (_initialized) return;
+            var v = Native.p0_api_version();
+            if (v != Native.ApiVersion)
+                throw new InvalidOperationException($"p0core API version {v}, Dratafen.Remote.dll expects {Native.ApiVersion}");
+            if (Native.CheckLayout() is { } diff)
+                throw new InvalidOperationException(diff);
+            RemoteError.Check(Native.p0_init(&OnLog, 0, levelMask), "p0_init");
+            _initialized = true;
+        }
+    }
+
     /// p0core.dll present on disk AND loadable: the DLL may exist while a DLL it depends on is
     /// missing, so Load fails just as with no DLL. why names whichever it was.
     public static bool IsAvailable(out string? why) {

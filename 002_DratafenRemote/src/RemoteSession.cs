@@ -25,6 +25,57 @@ public sealed class RemoteSession : IRemoteSession, IDisposable
 
     public VideoCodec Codec { get; }
 
+    /// <summary>Creates the native session for <paramref name="cfg"/>; nothing flows until <see cref="Start"/>.</summary>
+    public unsafe RemoteSession(StreamConfig cfg, Action<SessionEvent>? onEvent, VideoUnitHandler onVideo,
+        AudioHeaderHandler? onAudioHeader = null, AudioFrameHandler? onAudio = null)
+    {
+        RemoteCore.RequireInit();
+        _onEvent = onEvent;
+        _onVideo = onVideo;
+        _onAudioHeader = onAudioHeader;
+        _onAudio = onAudio;
+        Codec = cfg.Codec;
+        _self = GCHandle.Alloc(this);
+
+        Native.P0SessionConfig c = default;
+        c.ps5 = (byte)(cfg.Ps5 ? 1 : 0);
+        Fill(c.rp_regist_key, 16, cfg.RpRegistKey);
+        Fill(c.rp_key, 16, cfg.RpKey);
+        Fill(c.psn_account_id, 8, cfg.AccountId);
+        c.resolution = cfg.Resolution;
+        c.fps = cfg.Fps;
+        c.bitrate_kbps = cfg.BitrateKbps;
+        c.codec = (int)cfg.Codec;
+        c.audio = (byte)(cfg.Audio ? 1 : 0);
+        c.video = (byte)(cfg.Video ? 1 : 0);
+        c.dualsense = (byte)(cfg.DualSense ? 1 : 0);
+
+        Native.P0SessionCallbacks cbs = default;
+        cbs.on_event = &OnEvent;
+        cbs.on_video = &OnVideo;
+        cbs.on_audio_header = &OnAudioHeader;
+        cbs.on_audio = &OnAudio;
+        cbs.user = GCHandle.ToIntPtr(_self);
+
+        int err = 0;
+        // The host is pinned for the create call, which takes its own copy.
+        fixed (byte* host = Native.Utf8Z(cfg.Host))
+        {
+            c.host = (nint)host;
+            _handle = Native.p0_session_create(&c, &cbs, &err);
+        }
+        if (_handle == IntPtr.Zero)
+        {
+            _self.Free();
+            throw new RemoteError(err != 0 ? err : Native.P0_ERR_INVALID_ARG, "p0_session_create");
+        }
+    }
+
+    private static unsafe void Fill(byte* dst, int size, byte[] src)
+    {
+        for (var i = 0; i < size; i++) dst[i] = i < src.Length ? src[i] : (byte)0;
+    }
+
     /// <summary>The GCHandle in 0xHEX form, or "freed" once it is released.
     /// Diagnostic only, not a stable API.</summary>
     public string UserPointer => _self.IsAllocated
@@ -136,6 +187,35 @@ public sealed class RemoteSession : IRemoteSession, IDisposable
 
     private static RemoteSession? Me(IntPtr user)
         => user != IntPtr.Zero ? GCHandle.FromIntPtr(user).Target as RemoteSession : null;
+
+    [UnmanagedCallersOnly(CallConvs = [typeof(System.Runtime.CompilerServices.CallConvCdecl)])]
+    private static unsafe void OnEvent(Native.P0Event* e, IntPtr user)
+    {
+        try
+        {
+            var self = Me(user);
+            if (self == null || e == null) return;
+            var type = (SessionEventType)e->type;
+            self._onEvent?.Invoke(new SessionEvent(type)
+            {
+                QuitReason = e->quit_reason,
+                QuitIsError = e->quit_is_error != 0,
+                QuitText = Native.Str(e->quit_reason_str),
+                PinIncorrect = e->pin_incorrect != 0,
+                RumbleLeft = e->rumble_left,
+                RumbleRight = e->rumble_right,
+                Led = (e->led[0], e->led[1], e->led[2]),
+                PlayerIndex = e->player_index,
+                Nickname = Native.Str(e->nickname),
+                CantDisplay = e->cant_display != 0,
+                TriggerTypeLeft = e->trigger_type_left,
+                TriggerTypeRight = e->trigger_type_right,
+                TriggerLeft = type == SessionEventType.TriggerEffects ? new ReadOnlySpan<byte>(e->trigger_left, 10).ToArray() : null,
+                TriggerRight = type == SessionEventType.TriggerEffects ? new ReadOnlySpan<byte>(e->trigger_right, 10).ToArray() : null,
+            });
+        }
+        catch { }
+    }
 
     [UnmanagedCallersOnly(CallConvs = [typeof(System.Runtime.CompilerServices.CallConvCdecl)])]
     private static unsafe byte OnVideo(byte* buf, nuint size, Native.P0VideoFrameInfo* info, IntPtr user)

@@ -82,7 +82,7 @@ public sealed record StreamState(
     /// </summary>
     public static readonly StreamState CantDisplay = new(StreamStateKind.CantDisplay);
 
-    public static StreamState Ended(string reason, bool error) => new(StreamStateKind.Ended, reason, Error: error);
+    public static StreamState Ended(string? reason, bool error) => new(StreamStateKind.Ended, reason, Error: error);
 
     public static StreamState NotStarted(string reason) => new(StreamStateKind.NotStarted, reason);
 

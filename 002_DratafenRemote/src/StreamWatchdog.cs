@@ -62,7 +62,7 @@ public sealed class StreamWatchdog
 
     /// <param name="coreDead">If set the worker has already died.</param>
     public Verdict Check(long nowMs, StreamState state, long sinceMs, long packets,
-                         long lastPacketMs, string coreDead)
+                         long lastPacketMs, string? coreDead)
     {
         string? problem = null;
 
