@@ -130,7 +130,7 @@ public partial class MainWindow : Window
 		_bridge.On("xbox.back", _ => { HideXbox(); return Task.FromResult<JsonNode?>(null); });
 
 		_play = new PlayHost(this, _bridge, _api, _prefs);
-		_ = new Updater(_bridge, onApply: () => Dispatcher.Invoke(() => { _play?.StopNow(); Application.Current.Shutdown(); }));
+		_ = new Updater(_bridge, quit: () => Dispatcher.Invoke(() => { _play?.StopNow(); Application.Current.Shutdown(); }));
 		_ps = new PsHost(this, _bridge, _prefs, _env, Dispatcher, () => Ui.CoreWebView2);
 
 		_api.SessionExpired += elsewhere => _bridge.Emit("session.expired", new JsonObject { ["elsewhere"] = elsewhere });

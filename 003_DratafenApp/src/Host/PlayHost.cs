@@ -104,7 +104,7 @@ namespace Dratafen.App.Host
                     a["x"]?.GetValue<double>() ?? 0.1,
                     a["y"]?.GetValue<double>() ?? 0.78,
                     a["w"]?.GetValue<double>() ?? 0.8,
-                    a["h"]?.GetValue<double>() ?? 0.2, 1.0)
+                    a["h"]?.GetValue<double>() ?? 0.2, 1.0, System.Threading.CancellationToken.None)
                     ?? throw new BridgeError("no_picture");
                 long t1 = Environment.TickCount64;
                 var lines = await Ocr.Read(g.Bgra, g.Width, g.Height,

@@ -276,15 +276,15 @@ public sealed partial class PsHost
                 ["reason"] = st.Reason,
                 ["problem"] = s.VideoProblem,
                 ["pinIncorrect"] = st.PinIncorrect,
-                ["refusal"] = s.RefusedForAccount && st.Kind != StreamStateKind.LoginWanted ? "account" : null,
+                ["refusal"] = s.RefusedForAccount && st.Kind != StreamStateKind.NeedsLoginPin ? "account" : null,
             });
             if (s.LostConsole is { } lost)
                 _bridge.Emit("ps.lost", new JsonObject { ["why"] = lost == ConsoleLost.Refused ? "refused" : "not_found" });
             // Put the failure into the error log the user can send, so what happened can be reconstructed
             // without asking. Only the terminal outcomes, so a normal reconnect loop does not spam it.
-            if (st.Kind == StreamStateKind.Failed
+            if (st.Kind == StreamStateKind.NotStarted
                 || (st.Kind == StreamStateKind.Reconnecting && st.Attempt <= 1)
-                || (st.Kind == StreamStateKind.Stopped && st.Error))
+                || (st.Kind == StreamStateKind.Ended && st.Error))
                 _ = Task.Run(async () =>
                 {
                     // Give the logs a moment to land first.

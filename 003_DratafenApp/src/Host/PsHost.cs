@@ -166,7 +166,7 @@ public sealed partial class PsHost : IDisposable
                 _coreTried = true;
                 try
                 {
-                    if (!RemoteCore.IsAvailable(ref _coreWhy))
+                    if (!RemoteCore.IsAvailable(out _coreWhy))
                         AppLog.Line("ps: core unavailable: " + _coreWhy);
                     else
                     {
@@ -207,8 +207,8 @@ public sealed partial class PsHost : IDisposable
     private static string KindName(StreamStateKind k)
     {
         string s = k.ToString();
-        // Lower-cases the first letter only, so Connecting becomes "connecting" and LoginWanted
-        // becomes "loginWanted". An empty enum name would throw, but enum names are never empty.
+        // Lower-cases the first letter only, so Connecting becomes "connecting" and NeedsLoginPin
+        // becomes "needsLoginPin". An empty enum name would throw, but enum names are never empty.
         return char.ToLowerInvariant(s[0]) + s.Substring(1);
     }
 }
