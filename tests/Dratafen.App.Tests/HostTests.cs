@@ -145,3 +145,17 @@ public class HostTests
         Assert.Null(await quick.Translate("again"));
     }
 }
+
+public class PairingProblemTests
+{
+    [Fact]
+    public void RegistrationLogTellsWhyAPairingFailed()
+    {
+        Assert.Equal(PsLinkProblem.Kind.Unreachable, PsLinkProblem.FromRegistLog(["Regist starting", "Session request connect failed: timeout"]));
+        Assert.Equal(PsLinkProblem.Kind.Unknown, PsLinkProblem.FromRegistLog(["Session request connect failed eventually"]));
+        Assert.Equal(PsLinkProblem.Kind.Refused, PsLinkProblem.FromRegistLog(["Reported Application Reason: 0x80108b09 (login)"]));
+        Assert.Equal(PsLinkProblem.Kind.Busy, PsLinkProblem.FromRegistLog(["Remote Play on Console is already in use"]));
+        Assert.Equal("not_reachable", PsLinkProblem.Error(PsLinkProblem.Kind.Unreachable).Code);
+        Assert.Equal("pair_failed", PsLinkProblem.Error(PsLinkProblem.Kind.Unknown).Code);
+    }
+}

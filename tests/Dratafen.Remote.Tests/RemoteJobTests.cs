@@ -121,3 +121,32 @@ public class RemoteJobTests
         Assert.Null(ConsoleRegistration.ParsePin("123456789"));
     }
 }
+
+/// <summary>The rules the PlayStation jobs rest on.</summary>
+public class RemoteRuleTests
+{
+    [Fact]
+    public void OnlyAConsolesAnswerIsAProbedHost()
+    {
+        var ps4 = ConsoleProbe.Parse("10.0.0.5", "HTTP/1.1 200 Ok\r\nhost-id:00AA\r\nhost-type:PS4\r\ndevice-discovery-protocol-version:00020020\r\n");
+        Assert.Equal(HostState.Ready, ps4!.State);
+        Assert.False(ps4.Ps5);
+        Assert.Equal(0, ps4.RequestPort);
+        Assert.Null(ConsoleProbe.Parse("10.0.0.5", "HTTP/1.1 404 Not Found\nhost-id:00AA\n"));
+        Assert.Null(ConsoleProbe.Parse("10.0.0.5", "SRCH * HTTP/1.1\ndevice-discovery-protocol-version:00030010\n"));
+    }
+
+    [Fact]
+    public void StoredConsoleReadsBackWholeAndDialsWithBothKeys()
+    {
+        var c = Core.Console;
+        var back = System.Text.Json.JsonSerializer.Deserialize<RegisteredConsole>(System.Text.Json.JsonSerializer.Serialize(c))!;
+        Assert.Equal(c.AsTarget, back.AsTarget);
+        Assert.Equal(32, back.AsTarget.Keys.Length);
+        Assert.Equal(("A1B2C3D4E5F6", "127.0.0.1"), (back.AsTarget.Id, back.AsTarget.Host));
+        // The same console at a new address counts as a change of target.
+        var (dial, changed) = ConsoleTargetRule.Next(back.AsTarget with { Host = "127.0.0.2" }, c.AsTarget)!.Value;
+        Assert.Equal("127.0.0.2", dial.Host);
+        Assert.True(changed);
+    }
+}
