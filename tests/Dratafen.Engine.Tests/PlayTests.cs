@@ -24,7 +24,7 @@ public class PlayTests
 
         frames.Pattern = 1; ocr.Line = "Where did you hide the keys?";
         Assert.True(Wait.Until(() => Showing("أين خبأت المفاتيح؟")), "the first line never reached the overlay");
-        lock (shown) Assert.Contains(shown, l => l.Ar == "أين خبأت المفاتيح؟");
+        Assert.True(Wait.Until(() => { lock (shown) return shown.Any(l => l.Ar == "أين خبأت المفاتيح؟"); }), "Shown never fired");
         Assert.Contains("POST /play/start", server.Calls);
 
         frames.Pattern = 2; ocr.Line = "We should leave before the storm comes.";
