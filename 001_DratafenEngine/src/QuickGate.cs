@@ -20,8 +20,10 @@ public sealed class QuickGate
 
     public bool Slow
     {
-        get { lock (_lock) return _times.Median() is { } m && m >= SlowMs; }
+        get { lock (_lock) return SlowLocked(); }
     }
+
+    private bool SlowLocked() => _times.Median() is { } m && m >= SlowMs;
 
     /// <summary>Asks, or says why not; an Ask counts as a call under way until Done.</summary>
     public Why Take()
@@ -29,7 +31,7 @@ public sealed class QuickGate
         lock (_lock)
         {
             if (_inFlight > 0) return Why.Busy;
-            if (_times.Median() is { } m && m >= SlowMs) return Why.Slow;
+            if (SlowLocked()) return Why.Slow;
             _inFlight++;
             return Why.Ask;
         }
