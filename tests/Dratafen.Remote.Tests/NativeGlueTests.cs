@@ -13,6 +13,7 @@ public class NativeGlueTests
     [Fact]
     public void InitializeChecksTheVersionAndTheLayoutsAndHandsOnTheLog()
     {
+        Assert.True(RemoteCore.IsAvailable(out var why), why);
         Assert.True(RemoteCore.IsInitialized);
         Assert.Equal(3, RemoteCore.ApiVersion);
         lock (Core.Lines) Assert.Contains(Core.Lines, l => l.Contains("initialised"));

@@ -2,7 +2,7 @@
 // sub.keep, sub.clear, box2.show, box2.keep, box2.clear and style.set. Areas are fractions of the
 // picture; a line goes at its ttl_ms unless kept. Answers ping with pong, and says ready (protocol
 // and the features it draws) in reply to a session's first message, since the host listens only
-// from its first send.
+// from its first send: the first after load, after a clear of everything, or after 10 s of silence.
 (() => {
   if (window.top !== window || !window.chrome || !chrome.webview || window.__dratafenOverlay) return;
   window.__dratafenOverlay = true;
@@ -88,7 +88,8 @@
       case "sub.show": draw(m.id, m, false); break;
       case "sub.replace": { const it = items.get(m.id); if (it) it.el.textContent = m.text; break; }
       case "sub.keep": expire(m.id, m.ttl_ms, "sub.gone"); break;
-      case "sub.clear": clear(m.id); break;
+      // A clear of everything ends a session (or resets it): the next message gets ready again.
+      case "sub.clear": clear(m.id); if (m.id === undefined) lastHeard = 0; break;
       case "box2.show": draw("box2:" + m.id, m, true); break;
       case "box2.keep": expire("box2:" + m.id, m.ttl_ms, "box2.gone"); break;
       case "box2.clear":
