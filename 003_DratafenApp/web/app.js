@@ -165,7 +165,7 @@ if (navigator.mediaDevices) devices().catch(() => {});
 $("xbox-show").onclick = () => call("xbox.show", { visible: true });
 $("xbox-reload").onclick = () => call("xbox.reload");
 $("xbox-back").onclick = () => call("xbox.back");
-on("xbox.state", (s) => { $("xbox-state").textContent = s.page + (s.msg && s.msg.msg ? " · " + s.msg.msg : ""); });
+on("xbox.state", (s) => { $("xbox-state").textContent = s.page + (s.msg ? " · " + s.msg : ""); });
 
 // ---- playstation -------------------------------------------------------------------------
 const ps = {
@@ -270,7 +270,8 @@ function psShow(st) {
 const psState = () => call("ps.state").then(psShow, fail);
 on("ps.state", (s) => {
   $("ps-login").hidden = s.kind !== "needsLoginPin";
-  $("ps-status").textContent = [s.line, s.problem].filter(Boolean).join(" · ");
+  $("ps-status").textContent = [s.line, s.pinIncorrect && "رمز الدخول غلط، جرب مرة ثانية",
+    s.refusal === "account" && "البلايستيشن رفض هذا الحساب: اضغط «انسَ الجهاز» واربطه من جديد", s.problem].filter(Boolean).join(" · ");
 });
 on("ps.lost", (l) => notice(l.why === "refused" ? "البلايستيشن رفض الاتصال، اربطه من جديد." : "ما لقينا البلايستيشن، اربطه من جديد."));
 $("ps-sign-in").onclick = () => call("ps.signIn").then(psState, fail);

@@ -25,7 +25,7 @@ public class PagesTests
         };
         foreach (var a in new[] { "--headless", "--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run",
                      "--disable-background-networking", "--disable-component-update", "--disable-sync",
-                     "--user-data-dir=" + profile.FullName, "--dump-dom", harness })
+                     "--user-data-dir=" + profile.FullName, "--virtual-time-budget=5000", "--dump-dom", harness })
             psi.ArgumentList.Add(a);
         using var p = Process.Start(psi)!;
         p.ErrorDataReceived += (_, _) => { };
@@ -62,5 +62,7 @@ public class PagesTests
         Assert.Equal("أين المفاتيح؟", (string?)r["replaced"]);
         Assert.Equal("خريطة", (string?)r["cleared"]);      // clearing a line leaves the second box
         Assert.Equal("", (string?)r["none"]);
+        var gone = Assert.Single(r["gone"]!.AsArray())!["msg"]!;
+        Assert.Equal(("box2.gone", "c"), ((string?)gone["type"], (string?)gone["id"]));
     }
 }

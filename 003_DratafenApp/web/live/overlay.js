@@ -47,11 +47,12 @@
     }
   }
 
-  function expire(id, ttl, gone) {
+  // A line is kept under its key (a second-box line under "box2:" + id); its gone message names the id it was shown under.
+  function expire(id, ttl, gone, shown = id) {
     const it = items.get(id);
     if (!it) return;
     clearTimeout(it.timer);
-    it.timer = setTimeout(() => { clear(id); send({ type: gone, id }); }, Math.max(200, ttl || 2600));
+    it.timer = setTimeout(() => { clear(id); send({ type: gone, id: shown }); }, Math.max(200, ttl || 2600));
   }
 
   function draw(id, m, box2) {
@@ -75,7 +76,7 @@
       lineHeight: "1.25", opacity: m.provisional ? "0.85" : "1", whiteSpace: "pre-wrap",
     });
     if (m.text !== undefined) it.el.textContent = m.text;
-    expire(id, m.ttl_ms, box2 ? "box2.gone" : "sub.gone");
+    expire(id, m.ttl_ms, box2 ? "box2.gone" : "sub.gone", m.id);
   }
 
   function tv(m) {
@@ -91,7 +92,7 @@
       // A clear of everything ends a session (or resets it): the next message gets ready again.
       case "sub.clear": clear(m.id); if (m.id === undefined) lastHeard = 0; break;
       case "box2.show": draw("box2:" + m.id, m, true); break;
-      case "box2.keep": expire("box2:" + m.id, m.ttl_ms, "box2.gone"); break;
+      case "box2.keep": expire("box2:" + m.id, m.ttl_ms, "box2.gone", m.id); break;
       case "box2.clear":
         if (m.id === undefined) { for (const k of [...items.keys()]) if (k.startsWith("box2:")) clear(k); }
         else clear("box2:" + m.id);
