@@ -2,14 +2,20 @@
 
 No translation model can be had on the test machines, so this speaks QuickSidecar's line protocol and
 nothing more: a first line with a "ready" key, then one {"id", "ar"} line for each {"id", "text"} line
-read, id an integer and ar a string. It answers the way the app's StandInServer answers for the server:
-"ترجمة: " and the text, after DRATAFEN_FAKE_SERVER_MS milliseconds when that is set.
+read, id an integer and ar a string, after DRATAFEN_FAKE_SERVER_MS milliseconds when that is set.
+The answer is no translation but is written in Arabic letters only, so the engine takes it as an
+on-device answer: each Latin letter of the text becomes one Arabic letter by the fixed table below,
+and digits, spaces and punctuation stay as they are. Each text thus gets its own answer.
 Usage: python quick.py MODEL_DIR
 """
 import json
 import os
 import sys
 import time
+
+# One Arabic letter for each Latin letter, the same for a capital and a small one.
+LETTERS = dict(zip("abcdefghijklmnopqrstuvwxyz", "ابسدعفجهيذكلمنوطقرصتؤظخشىز"))
+TABLE = str.maketrans({**LETTERS, **{k.upper(): v for k, v in LETTERS.items()}})
 
 
 def main():
@@ -27,7 +33,7 @@ def main():
             continue
         if delay:
             time.sleep(delay)
-        print(json.dumps({"id": rid, "ar": "ترجمة: " + text}, ensure_ascii=False), flush=True)
+        print(json.dumps({"id": rid, "ar": text.translate(TABLE)}, ensure_ascii=False), flush=True)
 
 
 if __name__ == "__main__":

@@ -134,8 +134,11 @@ public class HostTests
 
         var a = quick.Translate("Run!");
         var b = quick.Translate("Where is the key?");
-        Assert.Equal("ترجمة: Run!", await a);
-        Assert.Equal("ترجمة: Where is the key?", await b);
+        // Each answer is its own request in Arabic letters: a letter for each Latin letter, the rest kept.
+        static bool Answers(string en, string? ar) => ar != null && ar.Length == en.Length
+            && en.Zip(ar).All(p => char.IsAsciiLetter(p.First) ? p.Second is >= '\u0621' and <= '\u064A' : p.First == p.Second);
+        Assert.True(Answers("Run!", await a));
+        Assert.True(Answers("Where is the key?", await b));
 
         var waiting = quick.Translate("Too late");
         var pid = int.Parse(AppLog.AppText().Split("quick: started pid ")[^1].Split('\n')[0].Trim());
