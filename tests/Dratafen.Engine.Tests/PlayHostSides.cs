@@ -37,27 +37,35 @@ sealed class TestServer : IServer
 }
 
 /// <summary>The page's frames: a dark 1920×1080 picture with a bright run of letter-like strokes
-/// where the subtitle stands, a pattern of its own for each line so the probe sees it change.</summary>
+/// where the subtitle stands, a pattern of its own for each line so the probe sees it change;
+/// likewise for a caption inside the second box's zone.</summary>
 sealed class TestFrames : IFrameSource
 {
     public const int FrameW = 1920, FrameH = 1080;
     /// <summary>Where the subtitle's strokes stand in the frame.</summary>
     public const int TextLeft = 600, TextTop = 918, TextRight = 1300, TextBottom = 958;
+    /// <summary>The second box's zone, and where its caption's strokes stand inside it.</summary>
+    public static readonly Box Zone2 = new(0.6, 0.05, 0.35, 0.1);
+    public const int CaptionLeft = 1250, CaptionTop = 90, CaptionRight = 1700, CaptionBottom = 130;
     public volatile int Pattern;   // 0: no subtitle
+    public volatile int Pattern2;  // 0: no caption in the second box
+
+    static bool Strokes(int pattern, double fx, double fy, int left, int top, int right, int bottom)
+        => pattern > 0 && fy >= top && fy < bottom && fx >= left && fx < right && ((int)fx % (6 + 2 * pattern)) < 3;
 
     public Task<StripPixels> Grab(Box box, double scale, CancellationToken ct)
     {
         int w = Math.Max(1, (int)Math.Round(FrameW * box.W * scale)), h = Math.Max(1, (int)Math.Round(FrameH * box.H * scale));
         var bgra = new byte[w * h * 4];
-        int pattern = Pattern;
+        int pattern = Pattern, pattern2 = Pattern2;
         for (int y = 0; y < h; y++)
         {
             double fy = box.Y * FrameH + y / scale;
             for (int x = 0; x < w; x++)
             {
                 double fx = box.X * FrameW + x / scale;
-                bool ink = pattern > 0 && fy >= TextTop && fy < TextBottom && fx >= TextLeft && fx < TextRight
-                           && ((int)fx % (6 + 2 * pattern)) < 3;
+                bool ink = Strokes(pattern, fx, fy, TextLeft, TextTop, TextRight, TextBottom)
+                           || Strokes(pattern2, fx, fy, CaptionLeft, CaptionTop, CaptionRight, CaptionBottom);
                 byte v = (byte)(ink ? 240 : 16);
                 int i = (y * w + x) * 4;
                 bgra[i] = v; bgra[i + 1] = v; bgra[i + 2] = v; bgra[i + 3] = 255;
@@ -71,14 +79,33 @@ sealed class TestFrames : IFrameSource
 sealed class TestOcr : IOcrReader
 {
     public volatile string? Line;
+    /// <summary>The strokes' place in the strip. The dialogue's strip is the box's columns over the
+    /// band's rows (Box.Default), at full size.</summary>
+    public PxRect Rect = Place(0.1, 0.78, TestFrames.TextLeft, TestFrames.TextTop, TestFrames.TextRight, TestFrames.TextBottom);
+
+    public static PxRect Place(double stripX, double stripY, int left, int top, int right, int bottom)
+    {
+        int x = left - (int)(stripX * TestFrames.FrameW), y = top - (int)(stripY * TestFrames.FrameH);
+        return new PxRect(x, y, x + (right - left), y + (bottom - top));
+    }
 
     public Task<OcrResult> Read(StripPixels strip, CancellationToken ct)
     {
         if (Line is not { } text) return Task.FromResult(OcrResult.Empty);
-        // The strip is the box's columns over the band's rows (Box.Default), at full size.
-        int left = TestFrames.TextLeft - (int)(0.1 * TestFrames.FrameW), top = TestFrames.TextTop - (int)(0.78 * TestFrames.FrameH);
-        var rect = new PxRect(left, top, left + (TestFrames.TextRight - TestFrames.TextLeft), top + (TestFrames.TextBottom - TestFrames.TextTop));
-        return Task.FromResult(OcrResult.Of([new OcrLine(text, rect, 0.95f)], 5));
+        return Task.FromResult(OcrResult.Of([new OcrLine(text, Rect, 0.95f)], 5));
+    }
+}
+
+/// <summary>The on-device translator's side: Arabic for the English the test taught it, null otherwise.</summary>
+sealed class TestQuick : IQuickTranslator
+{
+    public readonly Dictionary<string, string> Arabic = new();
+    public readonly ConcurrentQueue<string> Asked = new();
+
+    public Task<string?> Translate(string text)
+    {
+        Asked.Enqueue(text);
+        return Task.FromResult(Arabic.TryGetValue(text, out var ar) ? ar : null);
     }
 }
 

@@ -39,4 +39,38 @@ public class PlayTests
         Assert.DoesNotContain(server.Calls, c => c.Contains(garbled));
         engine.Stop();
     }
+
+    [Fact]
+    public void SecondBoxShowsTheOnDeviceArabicOfItsCaptionAndNothingWithoutIt()
+    {
+        var quick = new TestQuick();
+        quick.Arabic["Health potion"] = "جرعة الصحة";
+        var frames = new TestFrames();
+        var z = TestFrames.Zone2;
+        // The second box's strip is its zone's columns over its rows.
+        var ocr2 = new TestOcr { Rect = TestOcr.Place(z.X, z.Y, TestFrames.CaptionLeft, TestFrames.CaptionTop, TestFrames.CaptionRight, TestFrames.CaptionBottom) };
+        var tv = new TestTv();
+        var store = new MemoryStore();
+        using var engine = new TranslationEngine(new TestServer(), store, tv, new SystemClock(), null, quick, "1.0", "Windows test PC");
+        engine.Start("game", Box.Default, frames, new TestOcr(), ocr2);
+        Assert.True(Wait.Until(() => engine.Lane != null), "the second box was never set up");
+
+        // Turned on as PlayHost.Apply does it: the game's saved settings, on, with the zone drawn.
+        var settings = SecondBoxSettings.Load(store, "game");
+        settings.On = true;
+        settings.Box = z.Clamped();
+        settings.Save(store, "game");
+        engine.UpdateSecondBox(settings);
+
+        IEnumerable<string?> Box2Shown() => tv.Sent.Where(m => (string?)m["type"] == "box2.show").Select(m => (string?)m["text"]);
+        frames.Pattern2 = 1; ocr2.Line = "Health potion";
+        Assert.True(Wait.Until(() => Box2Shown().Contains("جرعة الصحة")), "the caption's Arabic never reached the overlay");
+
+        // A caption the on-device translator has no Arabic for: the English stays, no box is shown.
+        frames.Pattern2 = 2; ocr2.Line = "Open the gate before dawn";
+        Assert.True(Wait.Until(() => quick.Asked.Contains("Open the gate before dawn")), "the new caption was never read");
+        Thread.Sleep(500);
+        Assert.Equal(["جرعة الصحة"], Box2Shown().Distinct());
+        engine.Stop();
+    }
 }
