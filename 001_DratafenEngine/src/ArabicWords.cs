@@ -47,7 +47,8 @@ public static class ArabicWords
     static bool IsArabicLetter(Rune u)
     {
         var v = u.Value;
-        return v is (>= 0x0621 and <= 0x064A) or (>= 0x064B and <= 0x065F) or 0x0670 or 0x0640 or 0x0671;
+        // Harakat, superscript alef and tatweel are marks, not letters, as in Norm.
+        return v is ((>= 0x0621 and <= 0x064A) and not 0x0640) or 0x0671;
     }
 
     /// <summary>

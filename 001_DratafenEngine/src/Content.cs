@@ -136,7 +136,7 @@ public sealed class TranslateResponse
     /// Arabic text, even if the outcome is something else.
     /// </summary>
     [JsonIgnore]
-    public bool NotText => Outcome == "not_text" || string.IsNullOrEmpty(K) || Ar is null;
+    public bool NotText => Outcome == "not_text" || string.IsNullOrEmpty(K) || string.IsNullOrEmpty(Ar);
 }
 
 /// <summary>A game's subtitle place as the server knows it: a seed for the shape memory.</summary>

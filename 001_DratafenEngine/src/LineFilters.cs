@@ -170,7 +170,7 @@ public sealed class SystemUiDetector
         {
             // A new pause is counted only when the previous window has lapsed; hits inside it just
             // extend it.
-            if (LastHitMs < 0 || now - LastHitMs > T.SystemUiPauseMs) Pauses++;
+            if (LastHitMs < 0 || now - LastHitMs >= T.SystemUiPauseMs) Pauses++;
             LastHitMs = now;
         }
         return Paused(now);

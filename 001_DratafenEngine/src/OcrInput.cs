@@ -22,12 +22,12 @@ public static class OcrInput
   /// <summary>How far beyond a measured rect OCR may look, in text heights.
   /// Handwriting is set wider than its own box, so any read-back must search
   /// beyond it. Zone math never comes near the source text; only OCR uses this.</summary>
-  public const double CropSideTextHeights = 0;
+  public const double CropSideTextHeights = 2.5;
   /// <summary>
-  /// ZoneSideTextHeights is for OCR read-back; CropSideTextHeights is zero, so crops add no side
+  /// CropSideTextHeights is for OCR read-back; ZoneSideTextHeights is zero, so zones add no side
   /// search.
   /// </summary>
-  public const double ZoneSideTextHeights = 2.5;
+  public const double ZoneSideTextHeights = 0;
 
   /// <summary>Integer blow-up for a strip whose text is lineHeightPx tall.
   /// Never below 1, never past MaxWidthPx wide.</summary>

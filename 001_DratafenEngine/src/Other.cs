@@ -65,7 +65,7 @@ public static class Fuzzy {
     private static List<string> Tokens(string s) {
         var words = new List<string>();
         var cur = new System.Text.StringBuilder();
-        foreach (var c in Str.Chars(s.Replace("'", ""))) {
+        foreach (var c in Str.Chars(s.Replace("'", "").ToLowerInvariant())) {
             if (TextUtil.IsAsciiLower(c)) cur.Append(c);
             else if (cur.Length > 0) { words.Add(cur.ToString()); cur.Clear(); }
         }

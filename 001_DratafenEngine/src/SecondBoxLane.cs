@@ -220,7 +220,7 @@ private async Task Read(IFrameSource src, ulong hash, long capturedAt, Cancellat
     catch (OperationCanceledException) { return; } catch { return; }
     var readMs = NowMs() - t0;
     result = OcrResult.Of(result.Lines, readMs, 0.30f);
-    Reads++; _readMs.Add(readMs); if (_readMs.Count > 200) _readMs.RemoveRange(0, _readMs.Count - 200);
+    Reads++; lock (_recordsLock) { _readMs.Add(readMs); if (_readMs.Count > 200) _readMs.RemoveRange(0, _readMs.Count - 200); }
     // The read counts as taken when the frame was grabbed, not when recognition finished, so a
     // slow read doesn't stretch the next interval.
     _readHash = hash; _lastReadAt = capturedAt; _lastFeedAt = NowMs();
@@ -425,14 +425,15 @@ private void CountMinutes(bool final = false)
     });
 }
 
-public IReadOnlyList<long> VisionMs => _readMs.ToList();
+public IReadOnlyList<long> VisionMs { get { lock (_recordsLock) return _readMs.ToList(); } }
 
 // ── introspection for the log and the help ────────────────────
 public string Describe
 {
     get
     {
-        var reads = _readMs.OrderBy(x => x).ToList();
+        List<long> reads;
+        lock (_recordsLock) reads = _readMs.OrderBy(x => x).ToList();
         if (Probes == 0 && reads.Count == 0) return "second box: off";
         List<string> recent;
         lock (_recordsLock) recent = _records.ToList();

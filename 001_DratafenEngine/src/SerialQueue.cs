@@ -35,13 +35,14 @@ public sealed class SerialQueue : IDisposable
     public bool OnQueue => Thread.CurrentThread == _thread;
 
     /// <summary>After the queue is closed a post is dropped rather than thrown: a timer firing during
-    /// shutdown must not be able to crash the process it is shutting down.</summary>
-    public void Post(Action a)
+    /// shutdown must not be able to crash the process it is shutting down. True when the item was
+    /// queued, and so will run.</summary>
+    public bool Post(Action a)
     {
-        if (_closed) return;
+        if (_closed) return false;
         // If the closed flag is read just before Dispose completes adding, Add throws; that race
         // is swallowed here.
-        try { _q.Add(a); } catch (InvalidOperationException) { }
+        try { _q.Add(a); return true; } catch (InvalidOperationException) { return false; }
     }
 
     public void PostAfter(long ms, Action a)
@@ -61,9 +62,9 @@ public sealed class SerialQueue : IDisposable
         if (OnQueue || _closed) { if (!_closed) a(); return; }
         using var done = new ManualResetEventSlim();
         Exception? err = null;
-        Post(() => { try { a(); } catch (Exception e) { err = e; } finally { done.Set(); } });
-        if (!_closed) done.Wait();   // a post dropped by a closed queue never runs, so a caller would
-                                     // otherwise block here forever
+        if (Post(() => { try { a(); } catch (Exception e) { err = e; } finally { done.Set(); } }))
+            done.Wait();   // a post dropped by a closed queue never runs, so a caller would
+                           // otherwise block here forever; a queued one still drains
         if (err != null) throw new AggregateException(err);
     }
 

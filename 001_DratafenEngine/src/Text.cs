@@ -26,16 +26,16 @@ public sealed class Re
         }
 
         R = new Regex(pattern, o);
-        // \G pins the match to the start offset and the group keeps an alternation in the pattern
-        // from escaping the anchor; totality is checked by Matches.
-        _anchored = new Regex(@"\G(?:" + pattern + ")", o);
+        // \G pins the match to the start offset, \z to the end, so the engine backtracks to a
+        // total match; the group keeps an alternation in the pattern from escaping the anchors.
+        _anchored = new Regex(@"\G(?:" + pattern + @")\z", o);
     }
 
     /// <summary>Swift <c>try? regex.wholeMatch(in: s)</c>.</summary>
     public bool Matches(string s)
     {
-        // A match of "ab" in "abc" succeeds at index 0 but has length 2, so only the length test
-        // rejects it.
+        // The anchors make any match total: "ab" in "abc" fails; the index and length tests restate
+        // that.
         var m = _anchored.Match(s, 0);
         return m.Success && m.Index == 0 && m.Length == s.Length;
     }

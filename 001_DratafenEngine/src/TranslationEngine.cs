@@ -27,6 +27,7 @@ public sealed class TranslationEngine : IDisposable
     public long SessionStartMs { get; private set; }
 
     private volatile bool _running;
+    private readonly object _stopGate = new();
     private int _generation;
     private CatPipeline? _cat;
     private CatOptions? _catOptionsRan;
@@ -267,8 +268,11 @@ public sealed class TranslationEngine : IDisposable
     public void Stop()
     {
         // Only the first of concurrent or repeated Stop calls proceeds past here.
-        if (!_running) return;    // also kills a repeat stop
-        _running = false;
+        lock (_stopGate)
+        {
+            if (!_running) return;    // also kills a repeat stop
+            _running = false;
+        }
         Interlocked.Increment(ref _generation);    // invalidates the queued ride along
         string? g = _gameId;
         // The final uploads run before _gameId could change, and still count toward the
@@ -351,6 +355,8 @@ public sealed class TranslationEngine : IDisposable
     public string SpeedLogHeader()
     {
         Box b = Box;
+        string medians;
+        lock (Compare) medians = Compare.Medians;
         return Tv.VersionsLine()
              + $"\nphone: {AppVersion}"
              + $"\ntv: {Tv.TvAppVersion ?? "PC overlay"}"
@@ -364,7 +370,7 @@ public sealed class TranslationEngine : IDisposable
              + $"\nconnection {Server.LastWarm} · TV rtt p50 {Tv.Rtt.Percentile(0.5)} ms"
              + $"\nOCR engine: {_reader?.Name ?? "none"} · min confidence 0 (TranslaCat's floor on PS) · diag upload {(DiagUpload ? "on" : "off")}"
               + $"\non-device translation: {(_quick != null ? "on" : "none (the server's answer shows)")}"
-              + $"\ntranslator switch: apple (store build) · {Compare.Medians}"
+              + $"\ntranslator switch: apple (store build) · {medians}"
               + (_lane != null ? "\n" + _lane.Describe : "");
     }
 

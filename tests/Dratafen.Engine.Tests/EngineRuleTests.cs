@@ -117,6 +117,21 @@ public class EngineRuleTests
     }
 
     [Fact]
+    public void CachedLineWithACapitalisedNegationIsNotTheSameLine()
+    {
+        Assert.True(Fuzzy.NegationFlip("Never say that", "say that"));
+        Assert.True(Fuzzy.NegationFlip("Don't stop", "do stop"));
+    }
+
+    [Fact]
+    public void WholeMatchTakesTheLongerWayToTheEnd()
+    {
+        Assert.True(new Re("a|ab").Matches("ab"));
+        Assert.Equal(["ab", "b"], new Re("a(b)??").Entire("ab"));
+        Assert.False(new Re("ab").Matches("abc"));
+    }
+
+    [Fact]
     public void ButtonSymbolInkIsSplitIntoItsRegions()
     {
         const int w = 12, h = 5;
