@@ -136,8 +136,8 @@ public sealed class RemoteSession : IRemoteSession, IDisposable
     /// <summary>Requests an IDR frame. No-op after Dispose.</summary>
     public void RequestIdr()
     {
-        var h = _handle;
-        if (h != IntPtr.Zero) Native.p0_session_request_idr(h);
+        // Under the gate, so Dispose cannot free the session during the call.
+        lock (_gate) { var h = _handle; if (h != IntPtr.Zero) Native.p0_session_request_idr(h); }
     }
 
     /// <summary>Sends the go-to-bed request. Throws after Dispose.</summary>
@@ -147,8 +147,8 @@ public sealed class RemoteSession : IRemoteSession, IDisposable
     public unsafe void SetController(in ControllerState s)
     {
         var h = _handle;
-        // The handle is read once into a local, so a concurrent Dispose cannot change it between
-        // the check and the call.
+        // Dispose zeroes the handle under the gate, so the call checks it again there and a
+        // concurrent Dispose cannot free the session under it.
         if (h == IntPtr.Zero) return;     // quiet no-op: stray input after Dispose
         Native.P0ControllerState ns;
         // The native idle state is filled in first, so any native fields that ControllerState does
@@ -161,7 +161,7 @@ public sealed class RemoteSession : IRemoteSession, IDisposable
         ns.left_y = s.LeftY;
         ns.right_x = s.RightX;
         ns.right_y = s.RightY;
-        Native.p0_session_set_controller(h, &ns);
+        lock (_gate) if (_handle == h) Native.p0_session_set_controller(h, &ns);
     }
 
     public void Dispose()

@@ -138,7 +138,7 @@ public sealed class RemoteStream : IDisposable
     {
         var posts = new List<Action>();
         IRemoteSession? created = null;
-        long gen;
+        long gen = 0;   // set with the new session; a put-off start makes none
         lock (_gate)
         {
             StopLocked(posts);
@@ -174,8 +174,8 @@ public sealed class RemoteStream : IDisposable
                     // count of tries.
                     if (!cts.IsCancellationRequested) StartCore(console, host, accountId, busyRetry);
                 });
-                Flush(posts);
-                return;
+                // The posts go out after the lock, as Flush requires; no session was made.
+                goto flush;
             }
 
             // Another console or address: the reconnect state of the old one does not carry over
@@ -250,8 +250,9 @@ public sealed class RemoteStream : IDisposable
                 DiagLocked(posts, $"session start failed: {e.Message}");
             }
         }
-        Flush(posts);
-        // created is null when MakeSession threw. The failure has already been applied and posted.
+        flush: Flush(posts);
+        // created is null when MakeSession threw or the start was put off. The failure has already
+        // been applied and posted.
         if (created == null) return;
 
         // One selftest through the glue: do the callbacks reach us? Outside the lock.

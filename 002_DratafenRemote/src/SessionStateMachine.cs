@@ -250,7 +250,7 @@ public sealed class StreamMachine
                         return "session ended during a reconnect: " + text;
                     }
 
-                    State = StreamState.Ended(q.Text, q.IsError);
+                    State = StreamState.Ended(text, q.IsError);
                     // A missing text leaves a trailing space. For example, Reason 3 with IsError
                     // true gives "quit 3 error ".
                     return $"quit {q.Reason}{(q.IsError ? " error" : "")} {q.Text ?? ""}";

@@ -26,7 +26,9 @@ public class RemoteJobTests
             FindConsole = (_, _) => Task.FromResult<string?>(null),
             MakeSession = (cfg, onEvent, onVideo) => { var s = new TestSession(cfg, onEvent, onVideo); sessions.Add(s); return s; },
         };
-        stream.StateChanged += states.Add;
+        // Handlers run after the lock is let go: another thread may take it meanwhile.
+        var lockFree = true;
+        stream.StateChanged += s => { states.Add(s); lockFree &= Task.Run(() => stream.SavedTarget()).Wait(2000); };
 
         stream.Start(console, "127.0.0.1", Account);
         Assert.Equal(StreamStateKind.Connecting, stream.State.Kind);
@@ -58,6 +60,13 @@ public class RemoteJobTests
         Assert.Equal(StreamStateKind.Ended, stream.State.Kind);
         Assert.True(stream.State.Error);
         Assert.Contains(states, s => s.Kind == StreamStateKind.Connected);
+
+        // A start right after the end waits out the console's gap, connecting meanwhile.
+        stream.Start(console, "127.0.0.1", Account);
+        Assert.Equal(StreamStateKind.Connecting, stream.State.Kind);
+        time.Advance(RemoteStream.RetryEveryMs);
+        Assert.True(sessions[^1].Started);
+        Assert.True(lockFree);
     }
 
     [Fact]
