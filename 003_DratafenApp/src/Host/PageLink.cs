@@ -63,9 +63,9 @@ public sealed class PageLink
     {
         // Only one grab runs at a time, because every frame lands in the same shared buffer.
         await _one.WaitAsync(ct).ConfigureAwait(false);
+        var id = Interlocked.Increment(ref _next);
         try
         {
-            var id = Interlocked.Increment(ref _next);
             // Continuations run asynchronously, so completing from Handle does not run the rest of
             // Grab inline on the message thread.
             var tcs = new TaskCompletionSource<JsonObject>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -90,7 +90,9 @@ public sealed class PageLink
             return new Grabbed(rgba, fw, fh, t);
         }
         catch (TimeoutException) { return null; }
-        finally { _one.Release(); }
+        // A grab that timed out or was cancelled leaves no pending entry, so a late reply is not
+        // consumed.
+        finally { _pending.TryRemove(id, out _); _one.Release(); }
     }
 
     public void SendTv(string json)

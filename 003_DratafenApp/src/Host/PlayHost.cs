@@ -160,12 +160,12 @@ namespace Dratafen.App.Host
                 // CreateRun must come after _tv is set, because the EngineRun constructor copies
                 // host._tv.
                 _run = CreateRun(gameId, a);
+                AppLog.Line($"play start: {source} game={gameId} ocr={Ocr.Language}");
+                // Start runs inside the lock, so a StopNow racing in finds the run started, stops
+                // it, and tells the panel after this running event.
+                _run.Start();
+                _bridge.Emit("play.state", new JsonObject { ["running"] = true, ["source"] = source });
             }
-            AppLog.Line($"play start: {source} game={gameId} ocr={Ocr.Language}");
-            // Start runs outside the lock on the field; a StopNow racing in between could leave
-            // _run null here.
-            _run.Start();
-            _bridge.Emit("play.state", new JsonObject { ["running"] = true, ["source"] = source });
             return System.Threading.Tasks.Task.FromResult<JsonNode>(new JsonObject { ["ok"] = true });
         }
 

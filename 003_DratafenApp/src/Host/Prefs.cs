@@ -59,12 +59,16 @@ namespace Dratafen.App.Host
         {
             get
             {
-                var v = GetString("device_id");
-                // An empty saved id counts as missing and is replaced by a new GUID, which is
-                // saved at once.
-                if (string.IsNullOrEmpty(v))
-                    Set("device_id", v = Guid.NewGuid().ToString());
-                return v;
+                // Under the gate, so two first reads make and save one id.
+                lock (_gate)
+                {
+                    var v = GetString("device_id");
+                    // An empty saved id counts as missing and is replaced by a new GUID, which is
+                    // saved at once.
+                    if (string.IsNullOrEmpty(v))
+                        Set("device_id", v = Guid.NewGuid().ToString());
+                    return v;
+                }
             }
         }
 

@@ -65,7 +65,7 @@ public sealed class QuickSidecar : IDisposable, IQuickTranslator
                 _proc.ErrorDataReceived += (_, e) => { if (!string.IsNullOrEmpty(e.Data)) AppLog.Line("quick: " + e.Data); };
                 // On exit every waiting request is completed with null, so callers do not wait out
                 // the full timeout.
-                _proc.Exited += (_, _) => { AppLog.Line("quick: exited"); lock (_gate) { _proc = null; _ready = false; _failed = true; } Fail(); };
+                _proc.Exited += (s, _) => { AppLog.Line("quick: exited"); lock (_gate) { _proc = null; _ready = false; _failed = true; } (s as Process)?.Dispose(); Fail(); };
                 // Without this the Exited event is never raised.
                 _proc.EnableRaisingEvents = true;
                 _proc.BeginOutputReadLine();
@@ -124,6 +124,7 @@ public sealed class QuickSidecar : IDisposable, IQuickTranslator
         lock (_gate)
         {
             try { _proc?.StandardInput.Close(); if (_proc is { HasExited: false }) _proc.Kill(); } catch { }
+            _proc?.Dispose();
             _proc = null;
         }
     }
