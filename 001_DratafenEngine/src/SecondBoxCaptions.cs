@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace Dratafen.Engine;
 
-/// <summary>DL-113's data path, in the one language the squash, the gate, the
+/// <summary>The second box's data path, in the one language the squash, the gate, the
 /// line hold and the name request already live in. What stood inside Swift
 /// was three things: the shared SRT reader into text + coverage pair, the
 /// caption-confirm lengths, and the draw dispatch; all three are owners', so
@@ -42,16 +42,16 @@ public sealed class SecondBoxCaptions
 
     /// <summary>Render says some captions won't be shown if it can't fit the
     /// mark: with the robot half off the tree there IS nothing shown to say,
-    /// so the speech goes and the icon stays. The second-box tv arm (DL-126)
+    /// so the speech goes and the icon stays. The second-box tv arm
     /// turns it on; nothing else about the coverage gate moves.</summary>
     public bool IconsOnTv { get; set; }
 
-    /// <summary>DL-127: the live SRT read's emoji, from the screen beside it.
-    /// They ride that read until consumed (DL-128): the owners-side covering
+    /// <summary>The live SRT read's emoji, from the screen beside it.
+    /// They ride that read until consumed: the owners-side covering
     /// lock refuses an unsure read without them, a window the text makes
-    /// missing strands it the same way (DL-114), and one that outlives its
-    /// speech pictures whatever is said next (DL-116). No text match is
-    /// attempted after that: the DL-119 guard does not cover this surface, so
+    /// missing strands it the same way, and one that outlives its
+    /// speech pictures whatever is said next. No text match is
+    /// attempted after that: the text guard does not cover this surface, so
     /// relating two reads is the read's own open door, one bad pairing away,
     /// and a wrong icon over true speech is the trade nobody asked for.</summary>
     public string? CurrentId => Current?.Id;
@@ -85,7 +85,7 @@ public sealed class SecondBoxCaptions
         return a;
     }
 
-    /// <summary>Marks that stand in the read's text: DL-113's cast body
+    /// <summary>Marks that stand in the read's text: the cast body
     /// indexing the pictures.</summary>
     static int MarkCount(string s)
     {

@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace Dratafen.Engine;
 
-/// <summary>DL-113 one SRT read's shape: the text, the guard key, the quiet
+/// <summary>One SRT read's shape: the text, the guard key, the quiet
 /// area, the cast, and the word count behind TextUtil.Words.</summary>
 public sealed class SecondBoxRead
 {
@@ -26,20 +26,20 @@ public sealed class SecondBoxRead
     public string Key { get; }
     public TextArea Area { get; }
     public int Words { get; }
-    /// <summary>DL-116 the speech ink's union rects, left to right. DL-130
-    /// the covering pass groups these by gap, so they must be THE read's own
+    /// <summary>The speech ink's union rects, left to right.
+    /// The covering pass groups these by gap, so they must be THE read's own
     /// union.</summary>
     public List<PxRect> Glyphs { get; set; }
-    /// <summary>DL-128 the DL-127 emojis behind the read's marks, in mark
+    /// <summary>The emojis behind the read's marks, in mark
     /// order. Processes knew, or the writer cannot pull from the process's
     /// own binary. Owners-side rule: empty for any other count, every
     /// downstream consumer treats that as nothing known.</summary>
     public List<Box2Icon> Icons { get; set; }
-    /// <summary>DL-131 one name per Glyphs rect, or nothing known. The writer
+    /// <summary>One name per Glyphs rect, or nothing known. The writer
     /// keys glyphs.json by name, so an index is only valid while its name
     /// is; a read whose names do not line up has no defensible pairing.</summary>
     public List<string?> Names { get; set; }
-    /// <summary>DL-132 the DL-111 boxes, index = mark order, null where a
+    /// <summary>The boxes, index = mark order, null where a
     /// mark's emoji has no box. The windows pass maps these one-to-one, so an
     /// index is only valid while its box is, the same rule the names follow.
     /// Producer-side rule: empty for any other count.</summary>
@@ -58,9 +58,9 @@ public sealed class SecondBoxRead
     /// learned some).</summary>
     public string? Name(int i) => i < Names.Count ? Names[i] : null;
 
-    /// <summary>The DL-132 windows to ship, or none: a window is what the
+    /// <summary>The windows to ship, or none: a window is what the
     /// floor's fit works from, so one window per mark or none at all.
-    /// Producer-side rule (the DL-116/DL-128 one): a mark with a name has no
+    /// Producer-side rule: a mark with a name has no
     /// use for a window, the text carries it. Owners-side check as well, so a
     /// garbage hole drops the whole set rather than moving.</summary>
     public List<Box> Windows(bool holesOnTv)
@@ -115,7 +115,7 @@ public sealed class SecondBoxRead
         {
             var h = holes[i];
             // Half the smaller height overlapping a row puts the window in it,
-            // the DL-115 same-caption trust rule: the icons of one line are
+            // the same-caption trust rule: the icons of one line are
             // taller than the x-height, so their centres differ.
             var row = rows.FindIndex(row => row.Any(k =>
             {
@@ -190,7 +190,7 @@ public sealed class SecondBoxRead
     /// <summary>Marks standing under an icon.</summary>
     public int PicturedMarks => Marks - NamedMarks;
 
-    /// <summary>DL-130 the ink groups pushed together until only the icons'
+    /// <summary>The ink groups pushed together until only the icons'
     /// count stands; the second is the holder of each mark, nothing for an
     /// emoji left behind.</summary>
     public (List<PxRect> Icons, List<int?> Holder) Pictures
@@ -199,7 +199,7 @@ public sealed class SecondBoxRead
         {
             // A glyph that is a name beside an icon has no hole: the name
             // lives in usernames, and the icon half that lost to nothing is the
-            // DL-130 edge case.
+            // edge case.
             var groups = Glyphs.Select((g, i) => (Rect: g, Index: i))
                 .Where(p => Name(p.Index) == null)
                 .Select(p => (p.Rect, Holders: new List<int> { p.Index })).ToList();
@@ -246,13 +246,13 @@ public sealed class SecondBoxRead
 
     /// <summary>A mark without its icon is a glyph on the TV, so a read
     /// holding marks owes the cast one unless what the glyph stands in for
-    /// will ship. The icons ride only when the owners also said they will
-    /// (DL-128); a text that lost its pairing is what DL-116 already says
+    /// will ship. The icons ride only when the owners also said they will;
+    /// a text that lost its pairing is what the caption rule already says
     /// cannot happen, so the same lock covers words.json.</summary>
     public bool Coverable(bool iconsOnTv) =>
         !Unsure || PicturedMarks == 0 || (iconsOnTv && Icons.Count > 0 && Icons.Count == Pictures.Icons.Count);
 
-    /// <summary>DL-116 keepsCaption, the other surface's copy. The timings
+    /// <summary>keepsCaption, the other surface's copy. The timings
     /// come in as a parameter, so a second device with its own line cap
     /// reaches the same keep; the default is the PS timings.</summary>
     public static bool Keeps(string text, CaptionGateTimings? t = null)
@@ -271,9 +271,9 @@ public sealed class SecondBoxRead
         return !SubtitleShape.CodeText(body, wc);
     }
 
-    /// <summary>DL-116 SecondBoxLine.read lifted to the read: the union of the
+    /// <summary>SecondBoxLine.read lifted to the read: the union of the
     /// kept cuts, top to bottom, which is the order the commit carrier's
-    /// names and the DL-113/DL-114 coverage pair by. One cut is a kept
+    /// names and the coverage pair by. One cut is a kept
     /// caption, so this is the text OCR saw of it.</summary>
     public static SecondBoxRead? Of(IReadOnlyList<SecondBoxLine> lines)
     {
@@ -285,20 +285,20 @@ public sealed class SecondBoxRead
         var key = text.ToLowerInvariant();
         // A normalized text can come out empty even from kept cuts, and then there is no read.
         if (key.Length == 0) return null;
-        // DL-35, over the cuts: our text lives at the caption, box and text
+        // Over the cuts: our text lives at the caption, box and text
         // alike. The text's own edges in the union were never the caption's.
         if (TextArea.Of(cuts.Select(l => l.Rect).ToList()) is not { } area) return null;
-        area.Rects = []; // producer wire trim (DL-116/DL-125), not yours to keep
+        area.Rects = []; // producer wire trim, not yours to keep
         var h = cuts.Select(l => l.Rect.H).OrderBy(x => x).ToList();
         // Median cut height times 0.8. Heights 10, 12 and 30 give 12 × 0.8 = 9.6.
         area.RowH = h[h.Count / 2] * 0.8;
         // A cut whose names do not line up with its glyphs contributes nulls, so later indexes
         // still match glyph positions.
         var names = cuts.SelectMany(l => l.Names.Count == l.Glyphs.Count
-            ? (IEnumerable<string?>)l.Names : Enumerable.Repeat<string?>(null, l.Glyphs.Count))
+            ? l.Names : Enumerable.Repeat<string?>(null, l.Glyphs.Count))
             .ToList();
         var holes = cuts.SelectMany(l => l.Holes.Count == l.Glyphs.Count
-            ? (IEnumerable<Box?>)l.Holes : Enumerable.Repeat<Box?>(null, l.Glyphs.Count))
+            ? l.Holes : Enumerable.Repeat<Box?>(null, l.Glyphs.Count))
             .ToList();
         // Icons always start empty here, which makes Coverable refuse any pictured mark until
         // icons are set.
