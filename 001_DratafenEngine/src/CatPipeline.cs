@@ -61,7 +61,7 @@ public sealed class CatPipeline : IDisposable
 	(string Src, long At)? _lastAccepted;
 	readonly Dictionary<string, Block> _lines = [];
 	readonly Dictionary<string, (string Ar, bool Provisional, long At)> _shownAr = new();
-	PendingShrinkT? _pendingShrink;
+	PendingShrink? _pendingShrink;
 	(CaptionGate.Read Read, TextArea? Area, long OcrStart, long OcrDone)? _lastRead;
 
 	bool _paused;
@@ -350,10 +350,9 @@ public sealed class CatPipeline : IDisposable
 		{
 			// Lines are matched to the filter's output by their trimmed text, so two OCR lines
 			// with the same text are both kept or both dropped together.
-			var kept_lines = res.Lines.Where(l => kept.Contains(l.Text.Trim())).ToList();
-			var shapeResults = kept_lines.Select(l => ShapeLineOf(l, crop, sp, Box, scale)).ToList();
-			var (tuned, resetSeen) = _shapeTuning();
-			var shapeConfig = tuned;
+			var keptLines = res.Lines.Where(l => kept.Contains(l.Text.Trim())).ToList();
+			var shapeResults = keptLines.Select(l => ShapeLineOf(l, crop, sp, Box, scale)).ToList();
+			var (shapeConfig, resetSeen) = _shapeTuning();
 			var seedSaved = SubtitleSeeds.Saved(_gameId);
 			// A built-in drawing with its rows holds the drawing fixed and strict.
 			if (seedSaved?.Draw is { } && seedSaved?.Rows is { })
@@ -417,7 +416,7 @@ public sealed class CatPipeline : IDisposable
 				long shapeNow = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 				foreach (var (line, v) in shapeResults.Zip(verdicts))
 					if (!v.Pass()) { _speedLog.AddFiltered(shapeNow, line.Text, v.Reason()); FilteredLines++; }
-				kept = [.. kept_lines.Zip(verdicts).Where(p => p.Second.Pass()).Select(p => p.First.Text.Trim())];
+				kept = [.. keptLines.Zip(verdicts).Where(p => p.Second.Pass()).Select(p => p.First.Text.Trim())];
 			}
 		}
 		var confidences = res?.Lines.Where(l => kept.Contains(l.Text.Trim())).Select(l => l.Confidence).ToList() ?? [];
@@ -437,9 +436,9 @@ public sealed class CatPipeline : IDisposable
 			}
 			area = built;
 		}
-		var read_str = CatNormalize.Apply(string.Join(" ", kept));
+		var readText = CatNormalize.Apply(string.Join(" ", kept));
 
-		var read = new CaptionGate.Read(read_str, confidences.Count == 0 ? 0 : (float)confidences.Min(), confidences.Count == 0 ? 0 : (float)confidences.Average(), capturedAt);
+		var read = new CaptionGate.Read(readText, confidences.Count == 0 ? 0 : (float)confidences.Min(), confidences.Count == 0 ? 0 : (float)confidences.Average(), capturedAt);
 		// Gate state, the sender and the lines are touched only on the work queue; the OCR thread
 		// hands its read over instead of feeding the gate itself.
 		_work.Post(() =>
@@ -566,7 +565,7 @@ public sealed class CatPipeline : IDisposable
 				case LineHold.Decision.Shrink s:
 					// Rows may have left the screen: held until the variant has
 					// stood for the variant time.
-					_pendingShrink = new PendingShrinkT(currentOwner.Id, s.From, s.To, text, t, _lastRead?.Area);
+					_pendingShrink = new PendingShrink(currentOwner.Id, s.From, s.To, text, t, _lastRead?.Area);
 					Hold(text, kind, dwell, reads, currentOwner, $"rows left? waiting {Timings.VariantMaxMs} ms");
 					return;
 				default:
@@ -586,7 +585,7 @@ public sealed class CatPipeline : IDisposable
 		{ Trace = { OcrMs = _lastOcrMs, StabilizationMs = dwell }, ReadScale = _lastReadScale };
 	}
 
-	sealed record PendingShrinkT(string BlockId, int From, int To, string Text, long At, TextArea? Area);
+	sealed record PendingShrink(string BlockId, int From, int To, string Text, long At, TextArea? Area);
 	long _lastOcrMs = -1;
 
 	void NewLine(string text, string kind, long dwell, int reads, long firstRead, long t)
@@ -643,7 +642,7 @@ public sealed class CatPipeline : IDisposable
 			Shrink(b, p, t);
 	}
 
-	void Shrink(Block b, PendingShrinkT p, long t)
+	void Shrink(Block b, PendingShrink p, long t)
 	{
 		// From and To are a half-open range of part indexes; for example From 1 and To 3 keep
 		// parts 1 and 2.

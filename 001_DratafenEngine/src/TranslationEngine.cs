@@ -151,18 +151,12 @@ public sealed class TranslationEngine : IDisposable
 
             _ = Softening.Shared.Count;
 
-            // The locals the pipeline captures.
-            string gid = gameId; Box b = box; IFrameSource src = source; IOcrReader rd = reader;
-            IQuickTranslator? quick = _quick; ServerClient srv = Server; LineCache cch = cache; TvLink tv = Tv;
-            SpeedLog sl = SpeedLog; SetupLog sup = SetupLog; IClock clk = _clock; IStore stor = _store;
-
             var timings = catTimings ?? CaptionGateTimings.Ps;
-            PackIndex packIndex = packSync.Index;
             var catOptions = options ?? new CatOptions(false, false);
-            var cat = new CatPipeline(gid, b, src, rd, quick, srv, cch, tv,
-                sl, sup, clk, stor, timings, packIndex, catOptions, () => QuickMode.Apple,
+            var cat = new CatPipeline(gameId, box, source, reader, _quick, Server, cache, Tv,
+                SpeedLog, SetupLog, _clock, _store, timings, packSync.Index, catOptions, () => QuickMode.Apple,
                 () => _filterOn, () => (TextFilterAdopted.Config, 0));
-            sl.AddEvent($"text filter at start: {(_filterOn ? "on" : "off")} (adopted, always on) · level {4}");
+            SpeedLog.AddEvent($"text filter at start: {(_filterOn ? "on" : "off")} (adopted, always on) · level 4");
             cat.Shown += s => Shown?.Invoke(s);
             // Timing results are kept under Compare's lock for the speed log header.
             cat.Timed += r => { lock (Compare) Compare.Add(r); Timed?.Invoke(r); };
@@ -207,7 +201,7 @@ public sealed class TranslationEngine : IDisposable
             // it; the toggle controls whether the loop runs, the engine decides whether it can.
             if (secondReader != null)
             {
-                var lane = new SecondBoxLane(Tv, quick, srv, sup, () => _running, secondReader, clk);
+                var lane = new SecondBoxLane(Tv, _quick, Server, SetupLog, () => _running, secondReader, _clock);
                 Tv.OnGone2 = lane.Gone;
                 _lane = lane;
                 if (_secondBox.On) lane.Start(gameId, source, _secondBox);

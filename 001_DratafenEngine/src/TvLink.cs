@@ -195,9 +195,9 @@ public sealed class TvLink : IDisposable
 
     public void SendStyle(TvStyle style) => Send(TvMessages.Style(style.ForProto(ProtoMinor)));
 
-    public bool Box2On => HasFeature("box2") && !_box2Refused;
-    public bool Box2IconsOn => Box2On && HasFeature("box2_icons");
-    public bool Box2HolesOn => Box2On && HasFeature("box2_holes");
+    public bool Box2On => HasFeature(TvMessages.Box2Feature) && !_box2Refused;
+    public bool Box2IconsOn => Box2On && HasFeature(TvMessages.Box2IconsFeature);
+    public bool Box2HolesOn => Box2On && HasFeature(TvMessages.Box2HolesFeature);
 
     public void Box2Show(string id, string text, TextArea area, double sizeScale, double opacity, int words,
         IReadOnlyList<Box2Icon>? icons = null, IReadOnlyList<Box>? holes = null)
@@ -207,14 +207,14 @@ public sealed class TvLink : IDisposable
         // them.
         if (icons is { Count: > 0 } && !Box2IconsOn) return;
         if (holes is { Count: > 0 } && !Box2HolesOn) return;
-        Send(TvMessages.Box2Show(id, text, area, 2600, sizeScale,
+        Send(TvMessages.Box2Show(id, text, area, TvMessages.KeepTtlMs, sizeScale,
             opacity < 1.0 ? opacity : null, words, icons, holes));
     }
 
-    public void Box2Keep(string id) { if (Box2On) Send(TvMessages.Box2Keep(id, 2600)); }
+    public void Box2Keep(string id) { if (Box2On) Send(TvMessages.Box2Keep(id, TvMessages.KeepTtlMs)); }
     public void Box2Clear(string? id = null) { if (Box2On) Send(TvMessages.Box2Clear(id)); }
 
-    public bool CoverOpacityOn => HasFeature("cover_opacity");
+    public bool CoverOpacityOn => HasFeature(CoverOpacity.Feature);
 
     public void SendCoverOpacity(double wanted)
     {
@@ -231,7 +231,7 @@ public sealed class TvLink : IDisposable
         _setupLog?.Add("tv", $"cover opacity {Str.SwiftDouble(wanted)}");
     }
 
-    public void Keep(string id) { if (!KeepOn) return; Send(TvMessages.Keep(id, 2600)); }
+    public void Keep(string id) { if (!KeepOn) return; Send(TvMessages.Keep(id, TvMessages.KeepTtlMs)); }
 
     public Drawn? DrawnFor(string id)
     {
@@ -253,7 +253,7 @@ public sealed class TvLink : IDisposable
     {
         // With keep on, lines are refreshed by Keep messages, so a fixed 2600 ms lifetime replaces
         // the caller's ttl.
-        var ttlMs = KeepOn ? 2600 : ttlMs0;
+        var ttlMs = KeepOn ? TvMessages.KeepTtlMs : ttlMs0;
         lock (_lock)
         {
             _sentTexts[id] = text;
@@ -286,7 +286,7 @@ public sealed class TvLink : IDisposable
 
     public bool BoxSent(string id, TextArea area, int ttlMs0)
     {
-        var ttlMs = KeepOn ? 2600 : ttlMs0;
+        var ttlMs = KeepOn ? TvMessages.KeepTtlMs : ttlMs0;
         // Returns false when nothing is left after trimming, before checking protocol support;
         // RowH is copied from the input.
         if (SubtitlePlace.OneLine(SubtitlePlace.WithoutSlivers(area)) is not { } b) return false;

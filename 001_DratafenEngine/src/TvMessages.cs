@@ -60,7 +60,7 @@ public static class TvMessages {
     /// A row height is sent only if it lies in (0, 0.5]; otherwise the field is left out rather
     /// than clamped.
     /// </summary>
-    private static double? RowH(TextArea a) => a.RowH is double r && r > 0.0 && r <= 0.5 ? R4(r) : (double?)null;
+    private static double? RowH(TextArea a) => a.RowH is double r && r > 0.0 && r <= 0.5 ? R4(r) : null;
 
     public static string Show(string id, string text, bool provisional, int ttlMs, TextArea? area = null, bool withRects = true) {
         var o = new JsonOut();
