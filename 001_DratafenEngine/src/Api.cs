@@ -68,18 +68,18 @@ public sealed class Entitlement : IEquatable<Entitlement>
 /// </summary>
 public sealed class RemoteConfig
 {
-    private Timeouts _t = new();
-    private OcrConfig _o = new();
-    private UsageConfig _u = new();
-    private Dictionary<string, bool> _f = new();
-    private Dictionary<string, string> _m = new();
+    private Timeouts _timeouts = new();
+    private OcrConfig _ocr = new();
+    private UsageConfig _usage = new();
+    private Dictionary<string, bool> _flags = new();
+    private Dictionary<string, string> _minAppVersion = new();
 
     [JsonPropertyName("version")] public int Version { get; set; }
-    [JsonPropertyName("timeouts")] public Timeouts Timeouts { get => _t; set => _t = value ?? new Timeouts(); }
-    [JsonPropertyName("ocr")] public OcrConfig Ocr { get => _o; set => _o = value ?? new OcrConfig(); }
-    [JsonPropertyName("flags")] public Dictionary<string, bool> Flags { get => _f; set => _f = value ?? new(); }
-    [JsonPropertyName("usage")] public UsageConfig Usage { get => _u; set => _u = value ?? new UsageConfig(); }
-    [JsonPropertyName("min_app_version")] public Dictionary<string, string> MinAppVersion { get => _m; set => _m = value ?? new(); }
+    [JsonPropertyName("timeouts")] public Timeouts Timeouts { get => _timeouts; set => _timeouts = value ?? new Timeouts(); }
+    [JsonPropertyName("ocr")] public OcrConfig Ocr { get => _ocr; set => _ocr = value ?? new OcrConfig(); }
+    [JsonPropertyName("flags")] public Dictionary<string, bool> Flags { get => _flags; set => _flags = value ?? new(); }
+    [JsonPropertyName("usage")] public UsageConfig Usage { get => _usage; set => _usage = value ?? new UsageConfig(); }
+    [JsonPropertyName("min_app_version")] public Dictionary<string, string> MinAppVersion { get => _minAppVersion; set => _minAppVersion = value ?? new(); }
 }
 
 public sealed class Timeouts

@@ -161,7 +161,7 @@ public static class ArabicWords
     public static List<string> NamesIn(string english)
     {
         return NameRe.FindAll(english).Select(m =>
-            Str.RemoveSuffix(Str.RemoveSuffix(Str.KtTrimEnd(m[0], c => c == "'" || c == "’"), "'s"), "’s"))
+            Str.RemoveSuffix(Str.RemoveSuffix(Str.TrimEnd(m[0], c => c == "'" || c == "’"), "'s"), "’s"))
             .Where(n => Str.Count(n) >= 2).ToList();
     }
 

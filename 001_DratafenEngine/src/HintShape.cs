@@ -132,7 +132,7 @@ public sealed class HintShape
             var s = _styles[i];
             s.Lum = Math.Max(s.Lum, ink.Lum);
             s.Sat = Math.Max(s.Sat, ink.Sat);
-            s.Caps |= allCaps; s.N++;   // a name somewhere stays allowed – the same face names as it speaks
+            s.Caps |= allCaps; s.Rows++;   // a name somewhere stays allowed – the same face names as it speaks
             return;
         }
         // Each new height starts its own style with a count of 1.
@@ -145,7 +145,7 @@ public sealed class HintShape
             // The loop stops before the last index, so the style just added can never be the one
             // dropped. On ties the earliest style goes, because only a strictly smaller N moves
             // the pick.
-            for (int i = 1; i < _styles.Count - 1; i++) if (_styles[i].N < _styles[drop].N) drop = i;
+            for (int i = 1; i < _styles.Count - 1; i++) if (_styles[i].Rows < _styles[drop].Rows) drop = i;
             _styles.RemoveAt(drop);
         }
     }
@@ -184,7 +184,7 @@ public sealed class HintShape
     public string Describe =>
         _styles.Count == 0 ? "no hint seen yet"
         : string.Join(" · ", _styles.Select(s =>
-            $"letters {s.H} rows, luma up to {(int)s.Lum}{(s.Caps ? ", capitals too" : "")} ({s.N} rows)"));
+            $"letters {s.H} rows, luma up to {(int)s.Lum}{(s.Caps ? ", capitals too" : "")} ({s.Rows} rows)"));
 
     /// <summary>The measured look of a hint: its letter height, its brightest ink, its most saturated
     /// ink, whether capitals-only rows were seen in it, and how many rows taught it.</summary>
@@ -194,8 +194,8 @@ public sealed class HintShape
         public double Lum;     // the brightest ink seen in this style
         public double Sat;     // the most saturated ink seen in this style
         public bool Caps;      // capitals-only rows have been seen in this style
-        public int N;
-        public Style(int h, double lum, double sat, bool caps, int n) { H = h; Lum = lum; Sat = sat; Caps = caps; N = n; }
+        public int Rows;
+        public Style(int h, double lum, double sat, bool caps, int rows) { H = h; Lum = lum; Sat = sat; Caps = caps; Rows = rows; }
     }
 
     public enum Verdict { Button, Sentence, Overlay, Style, Foreign, Unlike, Unknown }

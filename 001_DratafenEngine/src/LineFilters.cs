@@ -279,7 +279,7 @@ public static class TextShape
         var a = Str.Lower(longer);
         // Trailing end punctuation and spaces are cut from the shorter text so "Wait." extends
         // into "Wait, there's more".
-        var b = Str.KtTrimEnd(Str.Lower(shorter), c => ".,!?… ".Contains(c));
+        var b = Str.TrimEnd(Str.Lower(shorter), c => ".,!?… ".Contains(c));
         return b.Length > 0 && Str.Count(a) > Str.Count(b) && a.StartsWith(b, StringComparison.Ordinal);
     }
 }

@@ -126,7 +126,7 @@ public static class LineHold
     {
         var o = new List<string>();
         var sb = new System.Text.StringBuilder();
-        void cut() { string tok = Str.KtTrim(sb.ToString(), f => f == "'"); if (tok.Length > 0) o.Add(tok); sb.Clear(); }
+        void cut() { string tok = Str.Trim(sb.ToString(), f => f == "'"); if (tok.Length > 0) o.Add(tok); sb.Clear(); }
         foreach (System.Text.Rune r in Str.Lower(w).Replace("’", "'").EnumerateRunes())
         {
             if (IsLetterOrDigit(r) || r.Value == '\'') sb.Append(r.ToString());

@@ -9,14 +9,14 @@ public sealed class SystemClock : IClock
     /// Elapsed time comes from Stopwatch, so later system clock adjustments don't move NowMs. Only
     /// the starting offset comes from the wall clock.
     /// </summary>
-    private readonly Stopwatch _w = Stopwatch.StartNew();
+    private readonly Stopwatch _elapsed = Stopwatch.StartNew();
     private readonly long _base = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
     /// <summary>
     /// Results are non-decreasing within one instance, but they can drift from the wall clock over
     /// a long run.
     /// </summary>
-    public long NowMs() => _base + _w.ElapsedMilliseconds;
+    public long NowMs() => _base + _elapsed.ElapsedMilliseconds;
 }
 
 /// <summary>A captured BGRA strip with a lazily decoded ARGB pixel cache.</summary>

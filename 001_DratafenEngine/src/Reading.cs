@@ -249,7 +249,7 @@ public static class Reading {
         if (ar == null || Str.IsBlank(ar)) return null;
         if (ar.Contains(UnknownPiece)) {
             // A piece the engine couldn't read — drop it and keep the rest.
-            ar = Str.KtTrimStart(TidySpaces.Replace(ar.Replace(UnknownPiece, " "), " ").Trim(), c => "،,.:- ".Contains(c)).Trim();
+            ar = Str.TrimStart(TidySpaces.Replace(ar.Replace(UnknownPiece, " "), " ").Trim(), c => "،,.:- ".Contains(c)).Trim();
             // If no Arabic letter remains once the piece is gone, the line is not used.
             if (!ar.EnumerateRunes().Any(u => TextUtil.IsArabicLetter(u.Value) && IsAlphabetic(u))) return null;
         }
@@ -273,7 +273,7 @@ public static class Reading {
         tidied = TidyBeforePunct.Replace(tidied, g => g[1]);
         // Repeated commas or colons left where a word was removed shrink to the first one.
         tidied = TidyDoublePunct.Replace(tidied, g => g[1]);
-        tidied = Str.KtTrimStart(tidied.Trim(), c => "،,.:- ".Contains(c)).Trim();
+        tidied = Str.TrimStart(tidied.Trim(), c => "،,.:- ".Contains(c)).Trim();
         if (tidied.Length == 0 || Normalize.HasLatinLetter(tidied)) return null;
         if (!tidied.EnumerateRunes().Any(u => TextUtil.IsArabicLetter(u.Value) && IsAlphabetic(u))) return null;
         // With 10 words to begin with, at least 6 must remain.

@@ -335,11 +335,11 @@ private void Translate(string id, SecondBoxRead read)
     if (_lru.Get(read.Text) is { } cached) { Show(cached); return; }
     _ = Task.Run(async () =>
     {
-        string? japon = null;
+        string? quickAr = null;
         // A failed or missing quick translation counts as no Arabic, and the English stays.
-        try { japon = _quick != null ? await _quick.Translate(masked.Text).ConfigureAwait(false) : null; }
-        catch { japon = null; }
-        if (japon != null && Reading.CleanQuick(japon) is { } clean)
+        try { quickAr = _quick != null ? await _quick.Translate(masked.Text).ConfigureAwait(false) : null; }
+        catch { quickAr = null; }
+        if (quickAr != null && Reading.CleanQuick(quickAr) is { } clean)
         {
             var ar = Softening.Shared.Soften(Prompts.Unmask(clean, masked.Tokens));
             _lru.Put(read.Text, ar);

@@ -10,7 +10,7 @@ namespace Dratafen.Engine;
 /// is handed to the error callback and the queue carries on.</summary>
 public sealed class SerialQueue : IDisposable
 {
-    private readonly BlockingCollection<Action> _q = new();
+    private readonly BlockingCollection<Action> _queue = new();
     private readonly Thread _thread;
     private volatile bool _closed;
 
@@ -24,7 +24,7 @@ public sealed class SerialQueue : IDisposable
 
     private void Run()
     {
-        foreach (var a in _q.GetConsumingEnumerable())
+        foreach (var a in _queue.GetConsumingEnumerable())
             try { a(); }
             catch (Exception e) { _onError?.Invoke(e); }   // one throwing item must not kill the thread –
                                                            // every later item depends on it
@@ -42,7 +42,7 @@ public sealed class SerialQueue : IDisposable
         if (_closed) return false;
         // If the closed flag is read just before Dispose completes adding, Add throws; that race
         // is swallowed here.
-        try { _q.Add(a); return true; } catch (InvalidOperationException) { return false; }
+        try { _queue.Add(a); return true; } catch (InvalidOperationException) { return false; }
     }
 
     public void PostAfter(long ms, Action a)
@@ -74,6 +74,6 @@ public sealed class SerialQueue : IDisposable
         // exits when the enumeration completes.
         if (_closed) return;
         _closed = true;
-        _q.CompleteAdding();
+        _queue.CompleteAdding();
     }
 }

@@ -226,7 +226,7 @@ public sealed class Softening
         // Text with no Arabic letter can never match a key, so it is returned untouched.
         if (!a.Any(IsLetter)) return text;
 
-        var out2 = new List<int>(a.Length + 8);
+        var scalars = new List<int>(a.Length + 8);
         var changed = false;
         // Where the previous run starts and ends in the output, and its key
         // when it was a word left as is.
@@ -244,7 +244,7 @@ public sealed class Softening
             // one at a time.
             if (!InWord(a[i]))
             {
-                out2.Add(a[i]);
+                scalars.Add(a[i]);
                 i++;
                 continue;
             }
@@ -257,9 +257,9 @@ public sealed class Softening
             if (!IsLetter(a[i]))
             {
                 // A run opening with a mark — never a word.
-                lastStart = out2.Count;
-                for (var idx = i; idx < w1; idx++) out2.Add(a[idx]);
-                lastEnd = out2.Count;
+                lastStart = scalars.Count;
+                for (var idx = i; idx < w1; idx++) scalars.Add(a[idx]);
+                lastEnd = scalars.Count;
                 lastWasWord = false;
                 lastReplaced = false;
                 i = w1;
@@ -299,9 +299,9 @@ public sealed class Softening
             if (emit == null)
             {
                 // Unknown word: copied as is.
-                lastStart = out2.Count;
-                for (var idx = i; idx < w1; idx++) out2.Add(a[idx]);
-                lastEnd = out2.Count;
+                lastStart = scalars.Count;
+                for (var idx = i; idx < w1; idx++) scalars.Add(a[idx]);
+                lastEnd = scalars.Count;
                 // The key is recorded only for unchanged words; the vocative check below relies on
                 // it.
                 lastKey = key;
@@ -314,13 +314,13 @@ public sealed class Softening
             // A replacement opening with the curse drops a vocative يا right
             // before it, together with the spaces in between.
             if (emit.Length >= Curse.Length && emit.AsSpan(0, Curse.Length).SequenceEqual(Curse) &&
-                lastWasWord && !lastReplaced && lastKey == Ya && lastEnd < out2.Count &&
-                out2.Skip(lastEnd).All(x => x == Space))
-                out2.RemoveRange(lastStart, out2.Count - lastStart);
+                lastWasWord && !lastReplaced && lastKey == Ya && lastEnd < scalars.Count &&
+                scalars.Skip(lastEnd).All(x => x == Space))
+                scalars.RemoveRange(lastStart, scalars.Count - lastStart);
 
-            lastStart = out2.Count;
-            out2.AddRange(emit);
-            lastEnd = out2.Count;
+            lastStart = scalars.Count;
+            scalars.AddRange(emit);
+            lastEnd = scalars.Count;
             // Clearing the key and setting lastReplaced stop a replaced word from acting as the
             // vocative for the next run.
             lastKey = "";
@@ -332,8 +332,8 @@ public sealed class Softening
 
         // If nothing was replaced, the original string is returned rather than a rebuilt copy.
         if (!changed) return text;
-        var sb = new StringBuilder(out2.Count);
-        foreach (var cp in out2) sb.Append(char.ConvertFromUtf32(cp));
+        var sb = new StringBuilder(scalars.Count);
+        foreach (var cp in scalars) sb.Append(char.ConvertFromUtf32(cp));
         return sb.ToString();
     }
 }

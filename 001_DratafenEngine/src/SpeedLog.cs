@@ -436,20 +436,20 @@ public sealed class SpeedLog
     {
         // Reasons keep the order they first appear in the newest-first list, so the most recent
         // reason is listed first; the linear search suits lists held to capacity.
-        var out2 = new List<(string, int)>();
+        var counts = new List<(string, int)>();
         foreach (var r in xs)
         {
-            var i = out2.FindIndex(c => c.Item1 == r.Reason);
+            var i = counts.FindIndex(c => c.Item1 == r.Reason);
             if (i >= 0)
             {
-                out2[i] = (r.Reason, out2[i].Item2 + 1);
+                counts[i] = (r.Reason, counts[i].Item2 + 1);
             }
             else
             {
-                out2.Add((r.Reason, 1));
+                counts.Add((r.Reason, 1));
             }
         }
-        return out2;
+        return counts;
     }
 
     /// Empty-box diagnostics; Export puts them first.

@@ -183,7 +183,7 @@ public sealed class SubtitleShape
     // A shape's memory: its lines, its size and its place on the frame.
     sealed class Style
     {
-        public List<Sample> S = [];
+        public List<Sample> Samples = [];
         public int Used;
         public double MedH, Top, Bottom, Left, Right, CoreL, CoreR;
         public LineLook? Look;
@@ -194,10 +194,10 @@ public sealed class SubtitleShape
         // line grows; two lines told dim apart run one over the other on screen.
         public void Add(Sample m, int window, int tick)
         {
-            S.Add(m);
+            Samples.Add(m);
             // The oldest samples are dropped first, keeping the latest window lines.
-            if (S.Count > window)
-                S.RemoveRange(0, S.Count - window);
+            if (Samples.Count > window)
+                Samples.RemoveRange(0, Samples.Count - window);
             Used = tick;
             Fit();
         }
@@ -205,26 +205,26 @@ public sealed class SubtitleShape
         // Recomputed together, as a line can leave the memory when the window drops it.
         public void Fit()
         {
-            if (S.Count == 0)
+            if (Samples.Count == 0)
                 return;
             // Every bound is recomputed from the samples that remain, so bounds can shrink after a
             // drop.
-            MedH = Median(S.Select(x => x.H));
-            Top = S.Min(x => x.Top);
-            Bottom = S.Max(x => x.Bottom);
-            Left = S.Min(x => x.Left);
-            Right = S.Max(x => x.Right);
+            MedH = Median(Samples.Select(x => x.H));
+            Top = Samples.Min(x => x.Top);
+            Bottom = Samples.Max(x => x.Bottom);
+            Left = Samples.Min(x => x.Left);
+            Right = Samples.Max(x => x.Right);
 
             // A line can run further over a page than the rest, and then only the inner edges
             // pin the words down: six lines, align-center, lefts 0.075/0.064 at 0.025 and the
             // rest at 0.150. With five lines or more the outermost one on each side is left out
             // of the walls; with fewer there is no outlier for it to fall to and the walls follow
             // the innermost edges of all lines.
-            var lefts = S.Select(x => x.Left).OrderByDescending(v => v).ToList();
-            var rights = S.Select(x => x.Right).OrderBy(v => v).ToList();
+            var lefts = Samples.Select(x => x.Left).OrderByDescending(v => v).ToList();
+            var rights = Samples.Select(x => x.Right).OrderBy(v => v).ToList();
             // Walls: lefts sorted high to low and rights low to high, so index k is the innermost
             // edge, or the second innermost from five lines up.
-            int k = S.Count >= 5 ? 1 : 0;
+            int k = Samples.Count >= 5 ? 1 : 0;
 
             CoreL = lefts[k]; CoreR = rights[k];
             // Crossed walls collapse to their midpoint: 0.110 and 0.103 give 0.1065 for both.
@@ -238,12 +238,12 @@ public sealed class SubtitleShape
                 CoreL = d; CoreR = d;
             }
 
-            var looks = S.Where(x => x.Look is not null).Select(x => x.Look!.Value).ToList();
+            var looks = Samples.Where(x => x.Look is not null).Select(x => x.Look!.Value).ToList();
             Look = looks.Count > 0
                 ? new LineLook(Median(looks.Select(x => x.Lum)), Median(looks.Select(x => x.Con)))
                 : null;
             // How capitalised the words run, which the caps rule reads before its first vote.
-            Lower = Median(S.Select(x => x.Lower));
+            Lower = Median(Samples.Select(x => x.Lower));
         }
     }
 
@@ -264,7 +264,7 @@ public sealed class SubtitleShape
     /// <summary>
     /// Times for telling what is complete; the tests' own defaults are the same as Java's one.
     /// </summary>
-    readonly CaptionGateTimings _t;
+    readonly CaptionGateTimings _timings;
 
     int _tick;
 
@@ -341,7 +341,7 @@ public sealed class SubtitleShape
     public SubtitleShape(Config? cfg = null, CaptionGateTimings? t = null)
     {
         Cfg = cfg ?? new Config();
-        _t = t ?? CaptionGateTimings.Ps;
+        _timings = t ?? CaptionGateTimings.Ps;
     }
 
     Facts[] FactsOf(IReadOnlyList<ShapeLine> lines)
@@ -351,7 +351,7 @@ public sealed class SubtitleShape
         {
             var line = lines[i];
             int words = WordCount(line.Text);
-            facts[i] = new Facts(words, TextShape.CompleteSentence(line.Text, _t),
+            facts[i] = new Facts(words, TextShape.CompleteSentence(line.Text, _timings),
                 CodeText(line.Text, words, Cfg.MaxWords), CapsText(line.Text, words, Cfg.MaxWords));
         }
         return facts;
@@ -396,7 +396,7 @@ public sealed class SubtitleShape
     /// Everything the memory has learned, in plain numbers, for a later run of the test.
     /// </summary>
     public Saved Snapshot() => new(
-        styles: _styles.Select(st => st.S.ToList()).ToList<List<Sample>>(),
+        styles: _styles.Select(st => st.Samples.ToList()).ToList<List<Sample>>(),
         draw: _draw.Count == 0 ? null : new Dictionary<int, int>(_draw),
         rows: _bases.Count == 0 ? null : new Dictionary<int, int>(_bases));
 
@@ -558,10 +558,10 @@ public sealed class SubtitleShape
             int window = Math.Max(1, Cfg.Window);
             // Keeps only the latest Window samples of each saved style. Learned counts what was
             // kept, not what was saved.
-            st.S = s.Skip(Math.Max(0, s.Count - window)).ToList<Sample>();   // a smaller window next run cuts the oldest lines off
+            st.Samples = s.Skip(Math.Max(0, s.Count - window)).ToList<Sample>();   // a smaller window next run cuts the oldest lines off
             st.Fit();
             _styles.Add(st);
-            Learned += st.S.Count;
+            Learned += st.Samples.Count;
         }
         _draw = saved.Draw != null ? new Dictionary<int, int>(saved.Draw) : [];
         _bases = saved.Rows != null ? new Dictionary<int, int>(saved.Rows) : [];
@@ -915,7 +915,7 @@ public sealed class SubtitleShape
             {
                 // Duplicates are checked only against the latest three samples, so a line read
                 // again after three other samples is learned a second time.
-                var recent = st.S.Skip(Math.Max(0, st.S.Count - 3)).ToList();
+                var recent = st.Samples.Skip(Math.Max(0, st.Samples.Count - 3)).ToList();
                 // A flat line near the style's look refreshes the style's recency but adds no
                 // sample, so flat text cannot shift the style's look.
                 if (Cfg.UseLook && FlatNear(st.Look, line.Look))
@@ -965,8 +965,8 @@ public sealed class SubtitleShape
                             // never exceeds MaxStyles.
                             int drop = 0;   // least recent, among the fewest lines
                             for (int k = 0; k < _styles.Count; k++)
-                                if (_styles[k].S.Count < _styles[drop].S.Count
-                                    || (_styles[k].S.Count == _styles[drop].S.Count
+                                if (_styles[k].Samples.Count < _styles[drop].Samples.Count
+                                    || (_styles[k].Samples.Count == _styles[drop].Samples.Count
                                         && _styles[k].Used < _styles[drop].Used))
                                     drop = k;
                             _styles.RemoveAt(drop);

@@ -355,7 +355,7 @@ public static class Str
     public static string Trimmed(this string s) => s.Trim();
 
     /// <summary>Kotlin's trim(predicate), over Characters.</summary>
-    public static string KtTrim(string s, Func<string, bool> pred)
+    public static string Trim(string s, Func<string, bool> pred)
     {
         // A list is built once and trimmed in place; the predicate sees whole Characters, never
         // lone scalars.
@@ -374,7 +374,7 @@ public static class Str
     }
 
     /// <summary>The other two helpers the Kotlin string library has, trim one end only.</summary>
-    public static string KtTrimEnd(string s, Func<string, bool> pred)
+    public static string TrimEnd(string s, Func<string, bool> pred)
     {
         var ch = Chars(s).ToList();
         while (ch.Count > 0 && pred(ch[^1]))
@@ -385,7 +385,7 @@ public static class Str
         return string.Concat(ch);
     }
 
-    public static string KtTrimStart(string s, Func<string, bool> pred)
+    public static string TrimStart(string s, Func<string, bool> pred)
     {
         var ch = Chars(s).ToList();
         while (ch.Count > 0 && pred(ch[0]))
