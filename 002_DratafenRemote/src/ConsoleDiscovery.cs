@@ -63,7 +63,7 @@ public sealed class ConsoleDiscovery : IDisposable
                     Native.Str(h.addr) ?? "", Native.Str(h.name) ?? "",
                     Native.Str(h.host_id) ?? "", Native.Str(h.host_type) ?? "",
                     Native.Str(h.system_version), Native.Str(h.running_app_titleid),
-                    Native.Str(h.running_app_name), (int)h.request_port));
+                    Native.Str(h.running_app_name), h.request_port));
             }
             // Hosts is set before the event fires, so handlers that read Hosts see the same list
             // they receive.
@@ -150,7 +150,7 @@ public sealed class ConsoleDiscovery : IDisposable
     private static int PrefixLength(IPAddress mask)
     {
         int bits = 0;
-        foreach (byte b in mask.GetAddressBytes()) bits += BitOperations.PopCount((uint)b);
+        foreach (byte b in mask.GetAddressBytes()) bits += BitOperations.PopCount(b);
         return bits;
     }
 

@@ -13,7 +13,7 @@ public sealed record ProbedHost(
 {
     /// <summary>True for the <c>00030010</c> protocol version or a PS5 host type.</summary>
     public bool Ps5 =>
-        ProtocolVersion == "00030010" ||
+        ProtocolVersion == ConsoleProbe.Ps5Protocol ||
         string.Equals(HostType, "PS5", StringComparison.OrdinalIgnoreCase);
 }
 

@@ -36,13 +36,13 @@ public static partial class PsnAuth {
         var own = http == null;
         var client = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         try {
-            var tj = await Send(client, HttpMethod.Post, tokenUrl, auth, body, ct).ConfigureAwait(false);
-            var token = JsonStr(tj, "access_token")
+            var tokenJson = await Send(client, HttpMethod.Post, tokenUrl, auth, body, ct).ConfigureAwait(false);
+            var token = JsonStr(tokenJson, "access_token")
                 ?? throw new Failure(FailureKind.Other, "No access_token");
             // The second request goes to the token URL with the access token appended, and its
             // reply should carry user_id.
-            var uj = await Send(client, HttpMethod.Get, tokenUrl + "/" + token, auth, null, ct).ConfigureAwait(false);
-            var uid = JsonStr(uj, "user_id")
+            var userJson = await Send(client, HttpMethod.Get, tokenUrl + "/" + token, auth, null, ct).ConfigureAwait(false);
+            var uid = JsonStr(userJson, "user_id")
                 ?? throw new Failure(FailureKind.Other, "No user_id");
             return AccountIdFromUserId(uid)
                 ?? throw new Failure(FailureKind.Other, "Bad user_id");

@@ -61,7 +61,7 @@ public static unsafe class RemoteCore {
             // The library is loaded and freed at once only to prove it resolves. The DllImport
             // calls still load it separately.
             System.Runtime.InteropServices.NativeLibrary.Free(
-                System.Runtime.InteropServices.NativeLibrary.Load("p0core", typeof(RemoteCore).Assembly, null));
+                System.Runtime.InteropServices.NativeLibrary.Load(Native.Dll, typeof(RemoteCore).Assembly, null));
             why = null;
             return true;
         } catch (Exception e) {

@@ -82,7 +82,7 @@ public sealed class RemoteSession : IRemoteSession, IDisposable
         ? $"0x{GCHandle.ToIntPtr(_self):x}"
         : "freed";
 
-    private IntPtr H
+    private IntPtr LiveHandle
     {
         get
         {
@@ -96,7 +96,7 @@ public sealed class RemoteSession : IRemoteSession, IDisposable
     }
 
     /// <summary>Starts the native session. Throws after Dispose.</summary>
-    public void Start() => RemoteError.Check(Native.p0_session_start(H), "p0_session_start");
+    public void Start() => RemoteError.Check(Native.p0_session_start(LiveHandle), "p0_session_start");
 
     /// <summary>Stops threads; Dispose also stops. Idempotent.</summary>
     public void Stop()
@@ -115,12 +115,12 @@ public sealed class RemoteSession : IRemoteSession, IDisposable
     }
 
     /// <summary>Test-only: clears the native callbacks. Never call in production.</summary>
-    public int NullCallbacks() => Native.p0_session_null_callbacks(H);
+    public int NullCallbacks() => Native.p0_session_null_callbacks(LiveHandle);
 
     /// <summary>Test-only: toggles the decoder-saturation dropping predicate.
     /// Never call in production.</summary>
     internal void DebugCantDisplay(bool cant) =>
-        Native.p0_session_debug_cantdisplay(H, (byte)(cant ? 1 : 0));
+        Native.p0_session_debug_cantdisplay(LiveHandle, (byte)(cant ? 1 : 0));
 
     /// <summary>Required before activity on a console that sends the login-PIN request.</summary>
     public void SetLoginPin(string pin)
@@ -129,7 +129,7 @@ public sealed class RemoteSession : IRemoteSession, IDisposable
         {
             // The fixed statement pins the encoded bytes only for the duration of the native call.
             fixed (byte* p = Native.Utf8Z(pin))
-                RemoteError.Check(Native.p0_session_set_login_pin(H, p), "p0_session_set_login_pin");
+                RemoteError.Check(Native.p0_session_set_login_pin(LiveHandle, p), "p0_session_set_login_pin");
         }
     }
 
@@ -141,7 +141,7 @@ public sealed class RemoteSession : IRemoteSession, IDisposable
     }
 
     /// <summary>Sends the go-to-bed request. Throws after Dispose.</summary>
-    public void GotoBed() => RemoteError.Check(Native.p0_session_goto_bed(H), "p0_session_goto_bed");
+    public void GotoBed() => RemoteError.Check(Native.p0_session_goto_bed(LiveHandle), "p0_session_goto_bed");
 
     /// <summary>Sends the latest controller state. No-op after Dispose.</summary>
     public unsafe void SetController(in ControllerState s)

@@ -179,12 +179,12 @@ public sealed class RemoteStream : IDisposable
             }
 
             // Another console or address: the reconnect state of the old one does not carry over
-            var rek = LastConsole;
+            var previous = LastConsole;
             // Targets are compared with the host folded in, so the same console at a new address
             // counts as a different target and its reconnect state is cleared too.
-            if (rek != null && !(rek.AsTarget with { Host = LastHost ?? "" }).Equals(console.AsTarget with { Host = host }))
+            if (previous != null && !(previous.AsTarget with { Host = LastHost ?? "" }).Equals(console.AsTarget with { Host = host }))
             {
-                Log(posts, "stream", $"a fresh start: {console.Nickname} at {host} (was {rek.Nickname} at {LastHost ?? "-"})");
+                Log(posts, "stream", $"a fresh start: {console.Nickname} at {host} (was {previous.Nickname} at {LastHost ?? "-"})");
                 _machine.ClearReconnecting();
                 _watchdog.Reset();
                 _moved.Reset();
@@ -891,10 +891,10 @@ public sealed class RemoteStream : IDisposable
             // Silence is measured from the connect once connected, otherwise from the start.
             var since = State.Kind == StreamStateKind.Connected ? _connectedAtMs : _startedAtMs;
             var verdict = _watchdog.Check(now, State, since, rx, Volatile.Read(ref _lastPacketMs), _coreDead);
-            if (verdict is StreamWatchdog.Verdict.Reconnect r1)
-                BeginRetryLocked(r1.Reason, r1.Attempt, posts);
-            else if (verdict is StreamWatchdog.Verdict.GiveUp g1)
-                GiveUpLocked(g1.Reason, posts);
+            if (verdict is StreamWatchdog.Verdict.Reconnect r)
+                BeginRetryLocked(r.Reason, r.Attempt, posts);
+            else if (verdict is StreamWatchdog.Verdict.GiveUp g)
+                GiveUpLocked(g.Reason, posts);
         }
         Flush(posts);
     }

@@ -112,7 +112,7 @@ public sealed class WebCodecsPacker
         // A keyframe with no parameter sets of its own gets the last ones prepended.
         bool prepend = key && !keyPs;
         // Each prepended set costs a 4-byte start code plus its bytes.
-        if (prepend) foreach (var ps in OrderedParams()) total += 4 + ps.Length;
+        if (prepend) foreach (var ps in OrderedParams()) total += StartCode.Length + ps.Length;
 
         // Grows to at least double so a run of slowly larger units does not reallocate every time.
         if (_buf.Length < total) _buf = new byte[Math.Max(total, _buf.Length * 2)];
@@ -120,7 +120,7 @@ public sealed class WebCodecsPacker
         if (prepend)
             foreach (var ps in OrderedParams())
             {
-                StartCode.CopyTo(_buf, o); o += 4;
+                StartCode.CopyTo(_buf, o); o += StartCode.Length;
                 ps.CopyTo(_buf, o);        o += ps.Length;
             }
         au.CopyTo(_buf.AsSpan(o));
