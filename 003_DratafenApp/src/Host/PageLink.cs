@@ -13,7 +13,7 @@ public sealed class PageLink
 {
     public string Name { get; }
     readonly ConcurrentDictionary<int, TaskCompletionSource<JsonObject>> _pending = new();
-    readonly SemaphoreSlim _one = new(1, 1);
+    readonly SemaphoreSlim _grabGate = new(1, 1);
     readonly System.Windows.Threading.Dispatcher _ui;
     readonly Func<CoreWebView2?> _view;
     readonly CoreWebView2Environment _env;
@@ -62,7 +62,7 @@ public sealed class PageLink
     public async Task<Grabbed?> Grab(double x, double y, double w, double h, double scale, CancellationToken ct)
     {
         // Only one grab runs at a time, because every frame lands in the same shared buffer.
-        await _one.WaitAsync(ct).ConfigureAwait(false);
+        await _grabGate.WaitAsync(ct).ConfigureAwait(false);
         var id = Interlocked.Increment(ref _next);
         try
         {
@@ -92,7 +92,7 @@ public sealed class PageLink
         catch (TimeoutException) { return null; }
         // A grab that timed out or was cancelled leaves no pending entry, so a late reply is not
         // consumed.
-        finally { _pending.TryRemove(id, out _); _one.Release(); }
+        finally { _pending.TryRemove(id, out _); _grabGate.Release(); }
     }
 
     public void SendTv(string json)

@@ -60,7 +60,7 @@ namespace Dratafen.App.Host
                 IEngineRun r; lock (_gate) r = _run;
                 // With no run the report answers ok=false instead of failing the bridge call.
                 bool ok = r != null && await r.Report(a["note"]?.GetValue<string>());
-                return (JsonNode)new JsonObject { ["ok"] = ok };
+                return new JsonObject { ["ok"] = ok };
             });
             bridge.On("ocr.state", _ =>
                 System.Threading.Tasks.Task.FromResult<JsonNode>(new JsonObject
@@ -101,10 +101,10 @@ namespace Dratafen.App.Host
                 // The defaults are fractions of the page, a band 80% wide and 20% tall starting at
                 // (0.1, 0.78), which is the lower part where subtitles usually sit.
                 var g = await page.Grab(
-                    a["x"]?.GetValue<double>() ?? 0.1,
-                    a["y"]?.GetValue<double>() ?? 0.78,
-                    a["w"]?.GetValue<double>() ?? 0.8,
-                    a["h"]?.GetValue<double>() ?? 0.2, 1.0, System.Threading.CancellationToken.None)
+                    a["x"]?.GetValue<double>() ?? Box.Default.X,
+                    a["y"]?.GetValue<double>() ?? Box.Default.Y,
+                    a["w"]?.GetValue<double>() ?? Box.Default.W,
+                    a["h"]?.GetValue<double>() ?? Box.Default.H, 1.0, System.Threading.CancellationToken.None)
                     ?? throw new BridgeError("no_picture");
                 long t1 = Environment.TickCount64;
                 var lines = await Ocr.Read(g.Bgra, g.Width, g.Height,

@@ -393,19 +393,19 @@ public sealed partial class PsHost
         static byte[] B(JsonNode n) => Convert.FromBase64String(n.GetValue<string>());
         var list = new List<byte[]>();
         if (m["units"] is JsonArray arr) foreach (JsonNode n in arr) list.Add(B(n));
-        var alist = new List<byte[]>();
-        if (m["audio"] is JsonArray arr2) foreach (JsonNode n in arr2) alist.Add(B(n));
+        var audio = new List<byte[]>();
+        if (m["audio"] is JsonArray audioArray) foreach (JsonNode n in audioArray) audio.Add(B(n));
         int fps = m["fps"]?.GetValue<int>() ?? 60;
         int audioMs = m["audioMs"]?.GetValue<int>() ?? 20;
         _pipe.Attach();
         _pipe.ResetForKey();
-        if (alist.Count > 0)
+        if (audio.Count > 0)
             _pipe.OnAudioHeader(m["audioChannels"]?.GetValue<int>() ?? 2, m["audioRate"]?.GetValue<int>() ?? 48000,
                 48000 * audioMs / 1000);
         (long c0, long a0) = (_pipe.Chunks, _pipe.AudioPackets);
 
         var sw = Stopwatch.StartNew();
-        Task vtask = Task.Run(() =>
+        Task videoTask = Task.Run(() =>
         {
             for (int i = 0; i < list.Count; i++)
             {
@@ -418,15 +418,15 @@ public sealed partial class PsHost
                 _pipe.OnVideoUnit(list[i], info);
             }
         });
-        Task atask = Task.Run(() =>
+        Task audioTask = Task.Run(() =>
         {
-            for (int i = 0; i < alist.Count; i++)
+            for (int i = 0; i < audio.Count; i++)
             {
                 Until(sw, (double)i * audioMs);
-                _pipe.OnAudio(alist[i]);
+                _pipe.OnAudio(audio[i]);
             }
         });
-        await Task.WhenAll(vtask, atask).ConfigureAwait(false);
+        await Task.WhenAll(videoTask, audioTask).ConfigureAwait(false);
         // A fixed beat, long enough for the last chunk to reach the page.
         await Task.Delay(500).ConfigureAwait(false);
         return new JsonObject

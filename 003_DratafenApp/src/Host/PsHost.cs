@@ -170,8 +170,7 @@ public sealed partial class PsHost : IDisposable
                         AppLog.Line("ps: core unavailable: " + _coreWhy);
                     else
                     {
-                        // The 7u value is passed as given.
-                        RemoteCore.Initialize(OnCoreLog, 7u);
+                        RemoteCore.Initialize(OnCoreLog, LogLevel.Error | LogLevel.Warning | LogLevel.Info);
                         AppLog.Line($"ps: core API {RemoteCore.ApiVersion}, chiaki-ng {RemoteCore.ChiakiVersion}");
                     }
                 }

@@ -68,7 +68,7 @@ public sealed class PsVideoPipe
         // handed out keep pointing into the same mapping.
         if (_buffer is null)
         {
-            _buffer = _env.CreateSharedBuffer((ulong)BufferBytes);
+            _buffer = _env.CreateSharedBuffer(BufferBytes);
             var b = _buffer.Buffer;
             // two rings in one mapping: video first, audio from AudioAt on
             _video = new VideoChunkRing(b, AudioAt);
