@@ -732,8 +732,6 @@ public sealed class CatPipeline : IDisposable
 		// whichever answers first is shown if the Arabic is still missing.
 		if (askQuick) AskQuick(o, masked);
 		var src = o.Src;
-		var gameId = _gameId;
-		var server = _server;
 		var serverKind = _quick == null ? QuickLineResult.Kind.Deepseek : QuickLineResult.Kind.Server;
 
 		// When the server gives nothing, the on-device translator is asked after all,
@@ -756,7 +754,7 @@ public sealed class CatPipeline : IDisposable
 			NetTiming net;
 			try
 			{
-				(r, net) = await server!.TranslateRead(gameId, src, Array.Empty<string>(), null, false).ConfigureAwait(false);
+				(r, net) = await _server!.TranslateRead(_gameId, src, Array.Empty<string>(), null, false).ConfigureAwait(false);
 			}
 			catch (Exception ex)
 			{
