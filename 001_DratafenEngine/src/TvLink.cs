@@ -211,7 +211,7 @@ public sealed class TvLink : IDisposable
             opacity < 1.0 ? opacity : null, words, icons, holes));
     }
 
-    public void Box2Keep(string id) { if (Box2On) Send(TvMessages.Box2Keep(id, TvMessages.KeepTtlMs)); }
+    public void Box2Keep(string id) { if (Box2On) Send(TvMessages.Box2Keep(id)); }
     public void Box2Clear(string? id = null) { if (Box2On) Send(TvMessages.Box2Clear(id)); }
 
     public bool CoverOpacityOn => HasFeature(CoverOpacity.Feature);
@@ -231,7 +231,7 @@ public sealed class TvLink : IDisposable
         _setupLog?.Add("tv", $"cover opacity {Str.SwiftDouble(wanted)}");
     }
 
-    public void Keep(string id) { if (!KeepOn) return; Send(TvMessages.Keep(id, TvMessages.KeepTtlMs)); }
+    public void Keep(string id) { if (!KeepOn) return; Send(TvMessages.Keep(id)); }
 
     public Drawn? DrawnFor(string id)
     {
