@@ -51,7 +51,7 @@ public sealed class SecondBoxCaptions
     /// lock refuses an unsure read without them, a window the text makes
     /// missing strands it the same way, and one that outlives its
     /// speech pictures whatever is said next. No text match is
-    /// attempted after that: the text guard does not cover this surface, so
+    /// attempted after that: the guard does not cover this surface, so
     /// relating two reads is the read's own open door, one bad pairing away,
     /// and a wrong icon over true speech is the trade nobody asked for.</summary>
     public string? CurrentId => Current?.Id;

@@ -247,7 +247,7 @@ public sealed class SecondBoxRead
     /// <summary>A mark without its icon is a glyph on the TV, so a read
     /// holding marks owes the cast one unless what the glyph stands in for
     /// will ship. The icons ride only when the owners also said they will;
-    /// a text that lost its pairing is what the caption rule already says
+    /// a text that lost its pairing is already held to be one that
     /// cannot happen, so the same lock covers words.json.</summary>
     public bool Coverable(bool iconsOnTv) =>
         !Unsure || PicturedMarks == 0 || (iconsOnTv && Icons.Count > 0 && Icons.Count == Pictures.Icons.Count);
